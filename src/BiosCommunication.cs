@@ -315,7 +315,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             using (var collection = searcher.Get())
                             {
-                                foreach (var manObj in collection)
+                                foreach (ManagementObject manObj in collection)
                                 {
                                     var settingsSetterMet = manObj.GetMethodParameters(BiosPasswordMethod);
                                     // Dell is tested with a dummy attribute write under the given
@@ -359,7 +359,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             using (var collection = searcher.Get())
                             {
-                                foreach (var manObj in collection)
+                                foreach (ManagementObject manObj in collection)
                                 {
                                     var settingsSetterMet = manObj.GetMethodParameters(BiosSetSettingsMethod);
                                     // Lenovo is tested by writing a setting and then saving under
@@ -377,7 +377,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             using (var collection = searcher.Get())
                             {
-                                foreach (var manObj in collection)
+                                foreach (ManagementObject manObj in collection)
                                 {
                                     var settingsSetterMet = manObj.GetMethodParameters(BiosSaveSettingsMethod);
                                     settingsSetterMet[BiosPasswordParameter] = string.Format(BiosSaveSettingsAction, password);
@@ -434,7 +434,7 @@ namespace Tulpep.Boardgent.Utils
                             {
                                 using (var collection = searcher.Get())
                                 {
-                                    foreach (var manObj in collection)
+                                    foreach (ManagementObject manObj in collection)
                                     {
                                         var settingsSetterMet = manObj.GetMethodParameters(BiosSetSettingsMethod);
                                         settingsSetterMet[BiosNameParameter] = setting.Item1;
@@ -1539,7 +1539,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     using (var collection = searcher.Get())
                     {
-                        foreach (var manObj in collection)
+                        foreach (ManagementObject manObj in collection)
                         {
                             var settingsSetterMet = manObj.GetMethodParameters(BiosPasswordMethod);
 
@@ -1674,7 +1674,7 @@ namespace Tulpep.Boardgent.Utils
             {
                 using (var collection = searcher.Get())
                 {
-                    foreach (var manObj in collection)
+                    foreach (ManagementObject manObj in collection)
                     {
                         var settingsSetterMet = manObj.GetMethodParameters(BiosSetSettingsMethod);
                         var currentValue = string.Empty;
@@ -1761,7 +1761,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     using (var collection = searcher.Get())
                     {
-                        foreach (var manObj in collection)
+                        foreach (ManagementObject manObj in collection)
                         {
                             var settingsSetterMet = manObj.GetMethodParameters(BiosSaveSettingsMethod);
                             settingsSetterMet[BiosPasswordParameter] = string.Format(BiosSaveSettingsAction, password);

@@ -5,7 +5,7 @@ using System.Security.Principal;
 using System.IO;
 using System.Management;
 using System.Diagnostics;
-using static Tulpep.Boardgent.Utils.Entities;
+using Tulpep.Boardgent.Utils.Entities;
 using System.Threading;
 
 namespace Tulpep.Boardgent.Utils

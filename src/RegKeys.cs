@@ -150,7 +150,7 @@ namespace Tulpep.Boardgent.Utils
             {
                 using (RegistryKey oReg = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    using (RegistryKey oKey = oReg.OpenSubKey("\\SOFTWARE\\Policies\\Microsoft Services\\AdmPwd", false))
+                    using (RegistryKey oKey = oReg.OpenSubKey("SOFTWARE\\Policies\\Microsoft Services\\AdmPwd", false))
                     {
                         {
                             var t = oKey.GetValueKind(registryValueName);
