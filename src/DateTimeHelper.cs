@@ -20,10 +20,15 @@ namespace Tulpep.Boardgent.Utils
         }
 
         /// <summary>
-        /// Local time text to Unix seconds; the inverse of UnixtoString.
+        /// Local time text to Unix seconds; the inverse of UnixtoString. A number is already Unix
+        /// seconds, as read from the directory, and is returned as it is.
         /// </summary>
         public static double StringtoUnix(string date)
         {
+            if (double.TryParse(date, NumberStyles.Float, CultureInfo.InvariantCulture, out var unixTime))
+            {
+                return unixTime;
+            }
             return (StringtoDateTime(date).ToUniversalTime() - _unixEpoch).TotalSeconds;
         }
 

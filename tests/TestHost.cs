@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,6 +41,54 @@ namespace Tulpep.Boardgent.Utils.Tests
         {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Policies", false);
             Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\Tulpep", false);
+        }
+
+        /// <summary>
+        /// A domain with one client computer PC1 in the Workstations unit, a server, a computer with
+        /// no operating system, a deleted computer, the schema's computer class, and the local
+        /// Administrator. Expiry times are Unix seconds, as the directory holds them.
+        /// </summary>
+        protected const string Domain = @"
+            'directory': {
+                'secureLdap': true,
+                'rootDSE': { 'schemaNamingContext': 'CN=Schema,CN=Configuration,DC=corp,DC=local' },
+                'entries': {
+                    'DC=corp,DC=local': { 'objectClass': 'domain' },
+                    'OU=Workstations,DC=corp,DC=local': { 'objectCategory': 'organizationalUnit', 'ou': 'Workstations' },
+                    'CN=PC1,OU=Workstations,DC=corp,DC=local': { 'objectCategory': 'computer', 'objectClass': 'computer', 'cn': 'PC1', 'name': 'PC1', 'sAMAccountName': 'PC1$',
+                        'operatingSystem': 'Windows 11 Pro', 'boardgentWindowsAdmPwd': 'old-admin', 'boardgentWindowsAdmPwdExpirationTime': 1000 },
+                    'CN=SRV1,DC=corp,DC=local': { 'objectCategory': 'computer', 'objectClass': 'computer', 'cn': 'SRV1', 'name': 'SRV1', 'operatingSystem': 'Windows Server 2022' },
+                    'CN=PC2,DC=corp,DC=local': { 'objectCategory': 'computer', 'objectClass': 'computer', 'cn': 'PC2', 'name': 'PC2' },
+                    'CN=PC3\\0ADEL:1,CN=Deleted Objects,DC=corp,DC=local': { 'objectCategory': 'computer', 'objectClass': 'computer', 'cn': 'PC3', 'name': 'PC3', 'sAMAccountName': 'PC3$',
+                        'isDeleted': 'TRUE', 'operatingSystem': 'Windows 10 Pro', 'boardgentBiosAdmPwd': 'deleted-bios' },
+                    'CN=Configuration,DC=corp,DC=local': { },
+                    'CN=Schema,CN=Configuration,DC=corp,DC=local': { 'objectGUID': '11111111-2222-3333-4444-555555555555' },
+                    'CN=Computer,CN=Schema,CN=Configuration,DC=corp,DC=local': { 'objectClass': [ 'top', 'classSchema' ], 'cn': 'Computer',
+                        'lDAPDisplayName': 'computer', 'schemaIDGUID': 'bf967a86-0de6-11d0-a285-00aa003049e2', 'mayContain': [ 'operatingSystem' ] }
+                }
+            },
+            'accounts': {
+                'Administrator': { 'objectSID': 'S-1-5-21-1-2-3-500', 'password': 'old-admin' },
+                'Guest': { 'objectSID': 'S-1-5-21-1-2-3-501', 'password': '' }
+            }";
+
+        protected string HostPath => Path.Combine(Folder, "host.json");
+
+        /// <summary>
+        /// Writes the stand-in machine (JSON, single quotes allowed) and points STUB_HOST at it.
+        /// </summary>
+        protected void Host(string json)
+        {
+            File.WriteAllText(HostPath, JObject.Parse(json).ToString());
+            Environment.SetEnvironmentVariable("STUB_HOST", HostPath);
+        }
+
+        /// <summary>
+        /// The stand-in machine as it is now.
+        /// </summary>
+        protected JObject ReadHost()
+        {
+            return JObject.Parse(File.ReadAllText(HostPath));
         }
 
         /// <summary>
