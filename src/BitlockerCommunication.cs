@@ -219,6 +219,10 @@ namespace Tulpep.Boardgent.Utils
                         inParam["PathWithFileName"] = filename;
                         var outParam = mgmtObject.InvokeMethod("GetExternalKeyFromFile", inParam, null);
                         var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                        if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
+                        {
+                            ret = BitConverter.ToString((byte[])outParam["ExternalKey"]);
+                        }
                     }
 
                     mgmtObject.Dispose();
@@ -879,7 +883,7 @@ namespace Tulpep.Boardgent.Utils
         }
 
         /// <summary>
-        /// Reads a MacAddress property from each encryptable volume instance. The last non-null
+        /// Reads the MacAddress property of each network adapter configuration. The last non-null
         /// value wins, and colons are removed, so "AA:BB" becomes "AABB". Gives an empty string if
         /// none is found.
         /// </summary>
@@ -887,8 +891,8 @@ namespace Tulpep.Boardgent.Utils
         {
             string macAddress = string.Empty;
 
-            var mgmtScope = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
-            var mgmtQuery = new SelectQuery("SELECT * FROM Win32_EncryptableVolume");
+            var mgmtScope = new ManagementScope(@"\\.\root\CIMV2");
+            var mgmtQuery = new SelectQuery("SELECT * FROM Win32_NetworkAdapterConfiguration");
             using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope, mgmtQuery))
             using (var mgmtObjectCollection = mgmtSearcher.Get())
             {

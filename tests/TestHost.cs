@@ -11,7 +11,8 @@ namespace Tulpep.Boardgent.Utils.Tests
     /// <summary>
     /// Base of every test: a fresh temporary folder, and the policy and user keys of the registry
     /// emptied. HKLM lives in a temporary folder (MONO_REGISTRY_PATH) and HKCU under the HOME that
-    /// test.runsettings sets, so the machine's own registry is never written.
+    /// test.runsettings sets, so the machine's own registry is never written. stubs/bin, with the
+    /// cmd.exe and powershell.exe stand-ins, comes first on PATH.
     /// </summary>
     public abstract class TestHost : IDisposable
     {
@@ -23,6 +24,12 @@ namespace Tulpep.Boardgent.Utils.Tests
         static TestHost()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", _registryPath);
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs")))
+            {
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            }
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
         protected TestHost()
@@ -79,7 +86,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         /// </summary>
         protected void Host(string json)
         {
-            File.WriteAllText(HostPath, JObject.Parse(json).ToString());
+            File.WriteAllText(HostPath, JObject.Parse(json, new JsonLoadSettings { DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Error }).ToString());
             Environment.SetEnvironmentVariable("STUB_HOST", HostPath);
         }
 
