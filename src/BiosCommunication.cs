@@ -1455,11 +1455,11 @@ namespace Tulpep.Boardgent.Utils
                     // Lenovo order is "list;[label:excluded...]". The first piece after the
                     // brackets are removed is the label text, so Skip(1) drops it; each excluded
                     // device gets the "Excluded-" prefix.
-                    result.AddRange(orders[0].Split(BiosBootSeparator));
+                    result.AddRange(orders[0].Split(Constants.LenovoBootSeparator));
                     if (orders.Count() > 1)
                     {
                         orders[1] = orders[1].Replace("[", "").Replace("]", "");
-                        foreach (var exclusion in orders[1].Split(BiosBootSeparator).Skip(1))
+                        foreach (var exclusion in orders[1].Split(Constants.LenovoBootSeparator).Skip(1))
                         {
                             result.Add("Excluded-" + exclusion);
                         }
@@ -1467,11 +1467,11 @@ namespace Tulpep.Boardgent.Utils
                     break;
                 case "HP":
                 case "HEWLETT-PACKARD":
-                    var bcParts = bootOrder.Split(BiosBootSeparator);
+                    var bcParts = bootOrder.Split(Constants.HPBootSeparator);
                     // HP items ending in the exclusion suffix are moved to the end with the suffix
                     // removed and the "Excluded-" prefix added.
-                    orders = (from x in bcParts where !x.EndsWith(BiosExcludeFromBoot) select x).ToArray();
-                    excluded = (from x in bcParts where x.EndsWith(BiosExcludeFromBoot) select x.Replace(BiosExcludeFromBoot, "")).ToArray();
+                    orders = (from x in bcParts where !x.EndsWith(Constants.HPExcludedFromBiosBoot) select x).ToArray();
+                    excluded = (from x in bcParts where x.EndsWith(Constants.HPExcludedFromBiosBoot) select x.Replace(Constants.HPExcludedFromBiosBoot, "")).ToArray();
                     result.AddRange(orders);
                     foreach (var exclusion in excluded)
                     {

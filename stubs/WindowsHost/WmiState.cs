@@ -18,7 +18,13 @@ namespace WindowsHost
             new Dictionary<string, Func<JObject, JObject, string, ManagementBaseObject, Dictionary<string, object>>>(StringComparer.OrdinalIgnoreCase)
             {
                 { "Win32_EncryptableVolume", BitLocker.Volume },
-                { "Win32_Tpm", BitLocker.Tpm }
+                { "Win32_Tpm", BitLocker.Tpm },
+                { "Lenovo_SetBiosSetting", Firmware.Invoke },
+                { "Lenovo_SaveBiosSettings", Firmware.Invoke },
+                { "Lenovo_SetBiosPassword", Firmware.Invoke },
+                { "HP_BIOSSettingInterface", Firmware.Invoke },
+                { "DCIM_BIOSService", Firmware.Invoke },
+                { "DCIM_BootConfigSetting", Firmware.Invoke }
             };
 
         /// <summary>
@@ -34,7 +40,16 @@ namespace WindowsHost
             return name;
         }
 
+        /// <summary>
+        /// The firmware's computed classes first, then the plain instances of the file.
+        /// </summary>
         public static JArray Instances(JObject state, string nameSpace, string className)
+        {
+            var firmware = Firmware.Instances(state, Namespace(nameSpace).ToLowerInvariant(), className);
+            return firmware ?? Plain(state, nameSpace, className);
+        }
+
+        public static JArray Plain(JObject state, string nameSpace, string className)
         {
             var classes = HostState.Find(HostState.Section(state, "wmi"), Namespace(nameSpace))?.Value as JObject;
             return HostState.Find(classes, className)?.Value as JArray ?? new JArray();
