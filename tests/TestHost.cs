@@ -10,20 +10,17 @@ namespace Tulpep.Boardgent.Utils.Tests
 {
     /// <summary>
     /// Base of every test: a fresh temporary folder, and the policy and user keys of the registry
-    /// emptied. HKLM lives in a temporary folder (MONO_REGISTRY_PATH) and HKCU under the HOME that
-    /// test.runsettings sets, so the machine's own registry is never written. stubs/bin, with the
+    /// emptied. HKLM (MONO_REGISTRY_PATH) and HKCU (under HOME) live in the temporary folder
+    /// that test.runsettings sets, so the machine's own registry is never written. stubs/bin, with the
     /// cmd.exe and powershell.exe stand-ins, comes first on PATH.
     /// </summary>
     public abstract class TestHost : IDisposable
     {
-        private static readonly string _registryPath = Path.Combine(Path.GetTempPath(), "boardgent-registry-" + Guid.NewGuid().ToString("N"));
-
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "boardgent-test-" + Guid.NewGuid().ToString("N"));
         protected readonly Logging Logging = new Logging(true);
 
         static TestHost()
         {
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", _registryPath);
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs")))
             {
