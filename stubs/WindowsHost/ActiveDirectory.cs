@@ -16,13 +16,7 @@ namespace System.DirectoryServices.ActiveDirectory
     {
         public DirectoryContext(DirectoryContextType contextType, string name)
         {
-            ContextType = contextType;
-            Name = name;
         }
-
-        public DirectoryContextType ContextType { get; }
-
-        public string Name { get; }
     }
 
     public class ActiveDirectorySchemaProperty

@@ -41,11 +41,8 @@ namespace System.DirectoryServices.Protocols
     {
         public LdapDirectoryIdentifier(string server, int portNumber)
         {
-            Servers = new[] { server };
             PortNumber = portNumber;
         }
-
-        public string[] Servers { get; }
 
         public int PortNumber { get; }
     }
@@ -58,10 +55,7 @@ namespace System.DirectoryServices.Protocols
     {
         public ExtendedDNControl(ExtendedDNFlag flag)
         {
-            Flag = flag;
         }
-
-        public ExtendedDNFlag Flag { get; }
     }
 
     public class DirectoryControlCollection : CollectionBase
@@ -148,27 +142,24 @@ namespace System.DirectoryServices.Protocols
 
     public abstract class DirectoryResponse
     {
-        internal DirectoryResponse(string dn, ResultCode resultCode)
+        internal DirectoryResponse(ResultCode resultCode)
         {
-            MatchedDN = dn;
             ResultCode = resultCode;
         }
-
-        public string MatchedDN { get; }
 
         public ResultCode ResultCode { get; }
     }
 
     public class AddResponse : DirectoryResponse
     {
-        internal AddResponse(string dn, ResultCode resultCode) : base(dn, resultCode)
+        internal AddResponse(ResultCode resultCode) : base(resultCode)
         {
         }
     }
 
     public class ModifyResponse : DirectoryResponse
     {
-        internal ModifyResponse(string dn, ResultCode resultCode) : base(dn, resultCode)
+        internal ModifyResponse(ResultCode resultCode) : base(resultCode)
         {
         }
     }
@@ -185,13 +176,6 @@ namespace System.DirectoryServices.Protocols
 
     public class SearchResultEntry
     {
-        internal SearchResultEntry(string dn)
-        {
-            DistinguishedName = dn;
-        }
-
-        public string DistinguishedName { get; }
-
         public SearchResultAttributeCollection Attributes { get; } = new SearchResultAttributeCollection();
     }
 
@@ -207,7 +191,7 @@ namespace System.DirectoryServices.Protocols
 
     public class SearchResponse : DirectoryResponse
     {
-        internal SearchResponse(SearchResultEntry entry) : base(entry.DistinguishedName, ResultCode.Success)
+        internal SearchResponse(SearchResultEntry entry) : base(ResultCode.Success)
         {
             Entries = new SearchResultEntryCollection(entry);
         }
@@ -272,10 +256,10 @@ namespace System.DirectoryServices.Protocols
             var entry = dn.Length == 0 ? DirectoryState.RootDse(state) : DirectoryState.Entry(state, dn);
             if (entry == null || request.Scope != SearchScope.Base)
             {
-                throw new DirectoryOperationException(new ModifyResponse(dn, ResultCode.NoSuchObject), "There is no such object on the server.");
+                throw new DirectoryOperationException(new ModifyResponse(ResultCode.NoSuchObject), "There is no such object on the server.");
             }
             var extended = request.Controls.OfType<ExtendedDNControl>().Any();
-            var result = new SearchResultEntry(dn);
+            var result = new SearchResultEntry();
             foreach (var property in entry.Properties())
             {
                 if (request.Attributes.Count > 0 && !request.Attributes.Cast<string>().Contains(property.Name, StringComparer.OrdinalIgnoreCase))
@@ -299,12 +283,12 @@ namespace System.DirectoryServices.Protocols
             var dn = request.DistinguishedName;
             if (DirectoryState.Entry(state, dn) != null)
             {
-                throw new DirectoryOperationException(new AddResponse(dn, ResultCode.EntryAlreadyExists), "The object exists.");
+                throw new DirectoryOperationException(new AddResponse(ResultCode.EntryAlreadyExists), "The object exists.");
             }
             var parent = dn.Substring(dn.IndexOf(',') + 1);
             if (DirectoryState.Entry(state, parent) == null)
             {
-                throw new DirectoryOperationException(new AddResponse(dn, ResultCode.NoSuchObject), "There is no such object on the server.");
+                throw new DirectoryOperationException(new AddResponse(ResultCode.NoSuchObject), "There is no such object on the server.");
             }
             var entry = new JObject();
             DirectoryState.SetValues(entry, "cn", new object[] { dn.Substring(dn.IndexOf('=') + 1, dn.IndexOf(',') - dn.IndexOf('=') - 1) });
@@ -319,7 +303,7 @@ namespace System.DirectoryServices.Protocols
             }
             DirectoryState.Entries(state).Add(dn, entry);
             HostState.Save(state);
-            return new AddResponse(dn, ResultCode.Success);
+            return new AddResponse(ResultCode.Success);
         }
 
         /// <summary>
@@ -334,14 +318,14 @@ namespace System.DirectoryServices.Protocols
             {
                 if (modifications.Any(m => !m.Name.Equals("SchemaUpdateNow", StringComparison.OrdinalIgnoreCase)))
                 {
-                    throw new DirectoryOperationException(new ModifyResponse(dn, ResultCode.UnwillingToPerform), "The server is unwilling to process the request.");
+                    throw new DirectoryOperationException(new ModifyResponse(ResultCode.UnwillingToPerform), "The server is unwilling to process the request.");
                 }
-                return new ModifyResponse(dn, ResultCode.Success);
+                return new ModifyResponse(ResultCode.Success);
             }
             var entry = DirectoryState.Entry(state, dn);
             if (entry == null)
             {
-                throw new DirectoryOperationException(new ModifyResponse(dn, ResultCode.NoSuchObject), "There is no such object on the server.");
+                throw new DirectoryOperationException(new ModifyResponse(ResultCode.NoSuchObject), "There is no such object on the server.");
             }
             foreach (var modification in modifications)
             {
@@ -352,7 +336,7 @@ namespace System.DirectoryServices.Protocols
                     case DirectoryAttributeOperation.Add:
                         if (values.Any(v => DirectoryState.HasValue(entry, modification.Name, (string)v)))
                         {
-                            throw new DirectoryOperationException(new ModifyResponse(dn, ResultCode.AttributeOrValueExists), "The specified value already exists.");
+                            throw new DirectoryOperationException(new ModifyResponse(ResultCode.AttributeOrValueExists), "The specified value already exists.");
                         }
                         DirectoryState.SetValues(entry, modification.Name, current.Concat(values));
                         break;
@@ -365,7 +349,7 @@ namespace System.DirectoryServices.Protocols
                 }
             }
             HostState.Save(state);
-            return new ModifyResponse(dn, ResultCode.Success);
+            return new ModifyResponse(ResultCode.Success);
         }
 
         public void Dispose()
