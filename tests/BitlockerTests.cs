@@ -129,9 +129,10 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.True(_bitlocker.ActivateTPM());
             Assert.True(_bitlocker.GetVolumes());
 
-            var host = ReadHost();
-            host["wmi"][@"root\cimv2\Security\MicrosoftTpm"]["Win32_Tpm"][0]["IsEnabled_InitialValue"] = false;
-            File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                host["wmi"][@"root\cimv2\Security\MicrosoftTpm"]["Win32_Tpm"][0]["IsEnabled_InitialValue"] = false;
+            });
 
             Assert.False(_bitlocker.ActivateTPM());
             Assert.True(_bitlocker.GetVolumes());

@@ -58,9 +58,10 @@ namespace Tulpep.Boardgent.Utils.Tests
         [Fact]
         public void AnEntryWithTwoNamesReadsAsAnAllNullRecord()
         {
-            var host = ReadHost();
-            host["directory"]["entries"]["CN=PC1,OU=Workstations,DC=corp,DC=local"]["cn"] = new JArray("PC1", "PC1-old");
-            System.IO.File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                host["directory"]["entries"]["CN=PC1,OU=Workstations,DC=corp,DC=local"]["cn"] = new JArray("PC1", "PC1-old");
+            });
 
             var computer = _ad.GetComputerInfo("PC1");
             var both = _ad.GetUserAndComputerInfo("PC1");
@@ -145,10 +146,11 @@ namespace Tulpep.Boardgent.Utils.Tests
         public void SchemaExtensionFinishesAPartlyAddedPair()
         {
             _ad.ProcessRecordAddBios(7);
-            var host = ReadHost();
-            ((JObject)host["directory"]["entries"]).Remove($"cn=boardgentBiosAdmPwd,{Schema}");
-            host["directory"]["entries"]["CN=Computer," + Schema]["mayContain"] = new JArray("operatingSystem", "boardgentBiosAdmPwdExpirationTime");
-            System.IO.File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                ((JObject)host["directory"]["entries"]).Remove($"cn=boardgentBiosAdmPwd,{Schema}");
+                host["directory"]["entries"]["CN=Computer," + Schema]["mayContain"] = new JArray("operatingSystem", "boardgentBiosAdmPwdExpirationTime");
+            });
 
             _ad.ProcessRecordAddBios(7);
 
@@ -191,9 +193,10 @@ namespace Tulpep.Boardgent.Utils.Tests
         {
             Assert.True(_ad.HasLdaps());
 
-            var host = ReadHost();
-            host["directory"]["secureLdap"] = false;
-            System.IO.File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                host["directory"]["secureLdap"] = false;
+            });
 
             Assert.False(_ad.HasLdaps());
         }

@@ -61,12 +61,13 @@ namespace Tulpep.Boardgent.Utils.Tests
         /// </summary>
         private void Escrow(string password, int expires, ComputerBiosSettings settings)
         {
-            var host = ReadHost();
-            var pc = host["directory"]["entries"][Pc1];
-            pc["boardgentBiosAdmPwd"] = password;
-            pc["boardgentBiosAdmPwdExpirationTime"] = expires;
-            pc["boardgentSettings"] = JsonConvert.SerializeObject(settings);
-            File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                var pc = host["directory"]["entries"][Pc1];
+                pc["boardgentBiosAdmPwd"] = password;
+                pc["boardgentBiosAdmPwdExpirationTime"] = expires;
+                pc["boardgentSettings"] = JsonConvert.SerializeObject(settings);
+            });
         }
 
         private JObject FirmwareState => (JObject)ReadHost()["firmware"];
@@ -101,9 +102,10 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Null(RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", @"\Bios"));
             Assert.Equal("Disabled", (string)FirmwareState["settings"]["Password Count Exceeded Error"]);
 
-            var host = ReadHost();
-            host["firmware"]["password"] = "Other1";
-            File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                host["firmware"]["password"] = "Other1";
+            });
 
             Assert.True(Check().IsValid);
         }

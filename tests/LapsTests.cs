@@ -28,12 +28,13 @@ namespace Tulpep.Boardgent.Utils.Tests
 
         private void Escrowed(string password, double expires, ComputerBiosSettings settings)
         {
-            var host = ReadHost();
-            var pc = host["directory"]["entries"][Pc1];
-            pc["boardgentWindowsAdmPwd"] = password;
-            pc["boardgentWindowsAdmPwdExpirationTime"] = (int)expires;
-            pc["boardgentSettings"] = JsonConvert.SerializeObject(settings);
-            System.IO.File.WriteAllText(HostPath, host.ToString());
+            EditHost(host =>
+            {
+                var pc = host["directory"]["entries"][Pc1];
+                pc["boardgentWindowsAdmPwd"] = password;
+                pc["boardgentWindowsAdmPwdExpirationTime"] = (int)expires;
+                pc["boardgentSettings"] = JsonConvert.SerializeObject(settings);
+            });
         }
 
         [Fact]

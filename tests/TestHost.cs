@@ -96,6 +96,16 @@ namespace Tulpep.Boardgent.Utils.Tests
         }
 
         /// <summary>
+        /// Changes the stand-in machine file in place.
+        /// </summary>
+        protected void EditHost(Action<JObject> change)
+        {
+            var host = ReadHost();
+            change(host);
+            File.WriteAllText(HostPath, host.ToString());
+        }
+
+        /// <summary>
         /// Sets a policy value as the domain would push it.
         /// </summary>
         protected static void Policy(string name, object value, string subKey = "")
