@@ -240,9 +240,7 @@ namespace Tulpep.Boardgent.Utils
             {
                 if (pc != null && pc.Properties[Constants.CommonNameName].Count > 0)
                 {
-                    // An empty but non-null attributeName is passed straight through here, since
-                    // ?? only replaces null.
-                    pc.Properties[attributeName ?? Constants.BiosPasswordHistoryAttributeName].Value = JsonConvert.SerializeObject(passwords);
+                    pc.Properties[string.IsNullOrEmpty(attributeName) ? Constants.BiosPasswordHistoryAttributeName : attributeName].Value = JsonConvert.SerializeObject(passwords);
                     pc.CommitChanges();
                     return GetComputerInfo(computerName);
                 }
@@ -679,13 +677,15 @@ namespace Tulpep.Boardgent.Utils
                 {
                 };
                 // Only these properties are loaded, so callers reading other attributes from the
-                // result, such as the recovery values, get empty collections.
+                // result get empty collections.
                 searcher.PropertiesToLoad.Add(Constants.CommonNameName);
                 searcher.PropertiesToLoad.Add(Constants.PasswordAttributeName);
                 searcher.PropertiesToLoad.Add(Constants.TimestampAttributeName);
                 searcher.PropertiesToLoad.Add(Constants.SettingsAttributeName);
                 searcher.PropertiesToLoad.Add(Constants.UserPasswordAttributeName);
                 searcher.PropertiesToLoad.Add(Constants.UserTimestampAttributeName);
+                searcher.PropertiesToLoad.Add(Constants.RecoveryGuid);
+                searcher.PropertiesToLoad.Add(Constants.RecoveryPassword);
                 // Tombstone must be set for deleted objects to appear in the results at all.
                 if (deletedObjs)
                     if (searcher != null)

@@ -93,6 +93,8 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal("{guid}", (string)entry["msFVE-RecoveryGuid"][0]);
             Assert.Equal("111111-222222", (string)entry["msFVE-RecoveryPassword"][0]);
             Assert.Equal("[\"a\",\"b\"]", (string)entry["boardgentBiosPwdHistory"][0]);
+            Assert.Equal("{guid}", _ad.GetUserAndComputerInfo("PC1").Item2.BitlockerGuid);
+            Assert.Equal("111111-222222", _ad.GetUserAndComputerInfo("PC1").Item2.BitlockerPassword);
             Assert.Null(_ad.SetSettings("PC9", "{}"));
             Assert.Null(_ad.SetPassword(new User { ComputerName = "PC9", PasswordExpires = "1" }));
         }
@@ -106,6 +108,8 @@ namespace Tulpep.Boardgent.Utils.Tests
 
             Assert.NotNull(_ad.SetBiosPasswordHistory("PC1", null, new List<string> { "a" }));
             Assert.Equal("[\"a\"]", (string)Entry("CN=PC1,OU=Workstations,DC=corp,DC=local")["boardgentBiosPwdHistory"][0]);
+            Assert.NotNull(_ad.SetBiosPasswordHistory("PC1", "", new List<string> { "b" }));
+            Assert.Equal("[\"b\"]", (string)Entry("CN=PC1,OU=Workstations,DC=corp,DC=local")["boardgentBiosPwdHistory"][0]);
         }
 
         [Fact]
