@@ -12,19 +12,25 @@ namespace Tulpep.Boardgent.Utils
         private static readonly DateTime _unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         /// <summary>
-        /// Reads local time text in the Constants.FormatDatetime form; other text throws.
+        /// Reads local time text in the Constants.FormatDatetime form, in the current culture as its
+        /// writers format it; other text throws.
         /// </summary>
         public static DateTime StringtoDateTime(string date)
         {
-            return DateTime.ParseExact(date, Constants.FormatDatetime, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal);
+            return DateTime.ParseExact(date, Constants.FormatDatetime, CultureInfo.CurrentCulture, DateTimeStyles.AssumeLocal);
         }
 
         /// <summary>
         /// Local time text to Unix seconds; the inverse of UnixtoString. A number is already Unix
-        /// seconds, as read from the directory, and is returned as it is.
+        /// seconds, as read from the directory, and is returned as it is. No text, an expiry never
+        /// set, is the epoch.
         /// </summary>
         public static double StringtoUnix(string date)
         {
+            if (string.IsNullOrEmpty(date))
+            {
+                return 0;
+            }
             if (double.TryParse(date, NumberStyles.Float, CultureInfo.InvariantCulture, out var unixTime))
             {
                 return unixTime;
@@ -37,7 +43,7 @@ namespace Tulpep.Boardgent.Utils
         /// </summary>
         public static string UnixtoString(double unixTime)
         {
-            return _unixEpoch.AddSeconds(unixTime).ToLocalTime().ToString(Constants.FormatDatetime, CultureInfo.InvariantCulture);
+            return _unixEpoch.AddSeconds(unixTime).ToLocalTime().ToString(Constants.FormatDatetime, CultureInfo.CurrentCulture);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -26,6 +27,16 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.True(ad.IsADInformationValid(null, stamp));
             Assert.True(ad.IsADInformationValid("2026-03-04 05:06:07", stamp));
             Assert.False(ad.IsADInformationValid("2026-03-04 05:06:08", stamp));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try
+            {
+                Assert.True(ad.IsADInformationValid(stamp.ToString(Constants.FormatDatetime), stamp));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

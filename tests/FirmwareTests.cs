@@ -350,6 +350,11 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.EndsWith("Computer-Settings :  " + Environment.NewLine, results);
             Assert.Equal("Pw0k12", _ad.GetComputerInfo("PC1").Password);
             Assert.Equal("", _ad.GetComputerInfo("PC1").Settings);
+
+            EditHost(host => ((JObject)host["directory"]["entries"][Pc1]).Remove("boardgentBiosAdmPwdExpirationTime"));
+            _bios.Test(_ad.GetComputerInfo("PC1"), ref results);
+
+            Assert.Equal(0, (int)ReadHost()["directory"]["entries"][Pc1]["boardgentBiosAdmPwdExpirationTime"][0]);
         }
     }
 }

@@ -122,6 +122,11 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Contains("Expiration time : " + new DateTime(1970, 1, 1, 0, 16, 40, DateTimeKind.Utc).ToLocalTime(), results);
             Assert.EndsWith("User-PasswordExpires : 1000 " + Environment.NewLine, results);
             Assert.Equal(1000, (int)ReadHost()["directory"]["entries"][Pc1]["boardgentWindowsAdmPwdExpirationTime"][0]);
+
+            EditHost(host => ((JObject)host["directory"]["entries"][Pc1]).Remove("boardgentWindowsAdmPwdExpirationTime"));
+            _laps.Test(_ad.GetUserInfo("PC1"), ref results);
+
+            Assert.Equal(0, (int)ReadHost()["directory"]["entries"][Pc1]["boardgentWindowsAdmPwdExpirationTime"][0]);
         }
     }
 }
