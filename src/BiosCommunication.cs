@@ -1218,6 +1218,8 @@ namespace Tulpep.Boardgent.Utils
                     try
                     {
                         primaryOrderChanged = ChangeBiosSetting(BiosPrimarySetBootProp, biosBootOrders[0], password);
+                        if (!primaryOrderChanged && BiosPrimarySetBootAltProp != BiosPrimarySetBootProp)
+                            primaryOrderChanged = ChangeBiosSetting(BiosPrimarySetBootAltProp, biosBootOrders[0], password);
                     }
                     catch (Exception ex)
                     {
@@ -1258,6 +1260,8 @@ namespace Tulpep.Boardgent.Utils
                     try
                     {
                         secondaryOrderChanged = ChangeBiosSetting(BiosSecondSetBootProp, biosBootOrders[1], password);
+                        if (!secondaryOrderChanged && BiosSecondSetBootAltProp != BiosSecondSetBootProp)
+                            secondaryOrderChanged = ChangeBiosSetting(BiosSecondSetBootAltProp, biosBootOrders[1], password);
                     }
                     catch (Exception ex)
                     {
@@ -1288,6 +1292,8 @@ namespace Tulpep.Boardgent.Utils
                     try
                     {
                         tertiaryOrderChanged = ChangeBiosSetting(BiosThirdSetBootProp, biosBootOrders[2], password);
+                        if (!tertiaryOrderChanged && BiosThirdSetBootAltProp != BiosThirdSetBootProp)
+                            tertiaryOrderChanged = ChangeBiosSetting(BiosThirdSetBootAltProp, biosBootOrders[2], password);
                     }
                     catch (Exception ex)
                     {

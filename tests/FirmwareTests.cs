@@ -263,6 +263,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Machine(manufacturer, firmware, namespaces);
             Escrow("Pw0k12", ExpiresIn(5), new ComputerBiosSettings { LastResultTimeStamp = DateTime.Now.AddDays(-2) });
             Policy("PasswordLastResultTimeStampLocal", DateTime.Now.AddDays(-2).ToString(Constants.FormatDatetime), @"\Bios");
+            Policy("OrderLastResultTimeStampLocal", "", @"\Bios");
             using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Tulpep\Boardgent\Bios"))
             {
                 key.SetValue(policy, order, RegistryValueKind.MultiString);
@@ -288,6 +289,11 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal("NVMe0:USB HDD;[Excluded from boot order:PXE BOOT]", Settings.FirstBootOrderSetting);
             Assert.Equal("NVMe0:USB HDD", Settings.SecondBootOrderSetting);
             Assert.Equal(new[] { "NVMe0", "USB HDD", "PXE BOOT" }, _bios.GetBootOrders()[0]);
+
+            EnforcesTheBootOrder("LENOVO", Lenovo.Replace("Primary Boot Sequence", "Boot Order"), "BootOrderLenovo1", new[] { "NVMe0", "USB" });
+
+            Assert.Equal("NVMe0:USB HDD;[Excluded from boot order:PXE BOOT]", (string)FirmwareState["settings"]["Boot Order"]);
+            Assert.Equal("NVMe0:USB HDD", (string)FirmwareState["settings"]["Automatic Boot Sequence"]);
         }
 
         [Fact]
