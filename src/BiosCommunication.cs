@@ -284,8 +284,8 @@ namespace Tulpep.Boardgent.Utils
 
 
                     BiosBootOrderRegname1 = "BootOrderDell1";
-                    BiosBootOrderRegname2 = "BootOrderDell1";
-                    BiosBootOrderRegname3 = "BootOrderDell1";
+                    BiosBootOrderRegname2 = "BootOrderDell2";
+                    BiosBootOrderRegname3 = "BootOrderDell3";
 
 
                     break;
@@ -297,7 +297,8 @@ namespace Tulpep.Boardgent.Utils
 
         /// <summary>
         /// Returns whether the given password is accepted by the BIOS, with the vendor's raw
-        /// result. Any exception is logged and the initial result "Unexpected Error" is returned.
+        /// result, or "Unexpected Error" when no BIOS object answers. Any exception is logged and
+        /// thrown again, so that an error is not taken for a rejected password.
         /// </summary>
         private Tuple<bool, string> TestBiosPassword(string password)
         {
@@ -498,6 +499,7 @@ namespace Tulpep.Boardgent.Utils
                 }
 
                 _logging.Error($"Error calling BIOS: {ErrorMessage}\n\nStack trace: {StackTrace}");
+                throw;
             }
 
             return result;
@@ -574,9 +576,10 @@ namespace Tulpep.Boardgent.Utils
                     {
                         try
                         {
-                            computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, updatedSettings);
-                            if (computer != null)
+                            var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, updatedSettings);
+                            if (savedComputer != null)
                             {
+                                computer = savedComputer;
                                 _logging.Info($"BIOS has no password was saved in AD:\n{computer}");
                                 break;
                             }
@@ -714,20 +717,22 @@ namespace Tulpep.Boardgent.Utils
                     {
                         try
                         {
+                            Computer savedComputer;
                             if (changedBiosPassword)
                             {
                                 biosSettings.RestartRequired = true;
                                 var updatedSettings = JsonConvert.SerializeObject(biosSettings);
-                                computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, updatedSettings);
+                                savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, updatedSettings);
                             }
                             else
                             {
                                 computer.Password = result.AdPassword;
-                                computer = _activeDirectoryUtils.SetBiosPassword(computer);
+                                savedComputer = _activeDirectoryUtils.SetBiosPassword(computer);
                             }
 
-                            if (computer != null)
+                            if (savedComputer != null)
                             {
+                                computer = savedComputer;
                                 savedValidationResult = true;
                                 _logging.Info($"BIOS password updated in AD:\n{computer}");
                                 break;
@@ -765,9 +770,9 @@ namespace Tulpep.Boardgent.Utils
                     _logging.Info($"The password {result.AdPassword.Substring(0, 3)}********* is valid");
                     biosSettings.InvalidPasswordTimeStamp = DateTime.MinValue;
 
-                    // Stored as "password:result", with True on success or the BIOS response on
-                    // failure.
-                    var passwordValidationStr = $"{result.AdPassword}:{true}";
+                    // Stored as "Protected:result", with True on success or the BIOS response on
+                    // failure; the password itself is never stored.
+                    var passwordValidationStr = $"Protected:{true}";
                     biosSettings.PasswordValidation = passwordValidationStr;
 
                     RegKeys.SetBoardgentRegistrySetting("LastValidationResultLocal", "", "\\Bios");
@@ -784,7 +789,7 @@ namespace Tulpep.Boardgent.Utils
                     if (biosSettings.InvalidPasswordTimeStamp == DateTime.MinValue)
                         biosSettings.InvalidPasswordTimeStamp = DateTime.Now;
 
-                    var passwordValidationStr = $"{result.AdPassword}:{biosResult}";
+                    var passwordValidationStr = $"Protected:{biosResult}";
                     biosSettings.PasswordValidation = passwordValidationStr;
                     // A non-empty local value marks the password as invalid for later runs on the
                     // same boot.
@@ -798,10 +803,11 @@ namespace Tulpep.Boardgent.Utils
                 {
                     try
                     {
-                        computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings);
+                        var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings);
 
-                        if (computer != null)
+                        if (savedComputer != null)
                         {
+                            computer = savedComputer;
                             _logging.Info($"BIOS password validation was saved in AD:\n{computer}");
 
                             break;
@@ -924,9 +930,10 @@ namespace Tulpep.Boardgent.Utils
                 {
                     try
                     {
-                        computer = _activeDirectoryUtils.SetPassword(computer);
-                        if (computer != null)
+                        var savedComputer = _activeDirectoryUtils.SetPassword(computer);
+                        if (savedComputer != null)
                         {
+                            computer = savedComputer;
                             _logging.Info($"BIOS result saved in AD:\n{computer}");
                             savedStart = true;
                             break;
@@ -970,9 +977,10 @@ namespace Tulpep.Boardgent.Utils
                         {
                             try
                             {
-                                computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings2);
-                                if (computer != null)
+                                var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings2);
+                                if (savedComputer != null)
                                 {
+                                    computer = savedComputer;
                                     _logging.Info($"Backup password was saved in AD:\n{computer}");
                                     break;
                                 }
@@ -1012,10 +1020,11 @@ namespace Tulpep.Boardgent.Utils
                     {
                         try
                         {
-                            computer = _activeDirectoryUtils.SetPassword(computer);
+                            var savedComputer = _activeDirectoryUtils.SetPassword(computer);
 
-                            if (computer != null)
+                            if (savedComputer != null)
                             {
+                                computer = savedComputer;
                                 _logging.Info($"BIOS rollback in AD:\n{computer}");
                                 break;
                             }
@@ -1152,13 +1161,13 @@ namespace Tulpep.Boardgent.Utils
                         for (var i = 0; i < bootOrderReg.Count; i++)
                         {
                             // Matching is by prefix, so a registry entry only needs to be the
-                            // leading part of the BIOS device name, and the first device that
-                            // matches wins. Registry entries with no matching device are skipped
-                            // and do not advance start.
-                            var device = biosBootOrder.FirstOrDefault(x => x.StartsWith(bootOrderReg[i]));
+                            // leading part of the BIOS device name, and the first device not yet
+                            // placed that matches wins. Registry entries with no matching device
+                            // are skipped and do not advance start.
+                            var device = biosBootOrder.Skip(start).FirstOrDefault(x => x.StartsWith(bootOrderReg[i]));
                             if (!string.IsNullOrWhiteSpace(device))
                             {
-                                var size = biosBootOrder.IndexOf(device);
+                                var size = biosBootOrder.IndexOf(device, start);
 
                                 // Swap rather than insert: the matched device moves to slot start
                                 // and whatever held slot start moves to the matched device's old
@@ -1347,10 +1356,11 @@ namespace Tulpep.Boardgent.Utils
                     {
                         try
                         {
-                            computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settingsWithBootOrder);
+                            var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settingsWithBootOrder);
 
-                            if (computer != null)
+                            if (savedComputer != null)
                             {
+                                computer = savedComputer;
                                 _logging.Info($"Boot order saved in AD:\n{computer}");
                                 updatedAd = true;
                                 break;
@@ -1376,10 +1386,11 @@ namespace Tulpep.Boardgent.Utils
                     {
                         try
                         {
-                            computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settingsNoBootOrder);
+                            var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settingsNoBootOrder);
 
-                            if (computer != null)
+                            if (savedComputer != null)
                             {
+                                computer = savedComputer;
                                 _logging.Info($"Boot order result saved in AD:\n{computer}");
                                 updatedAd = true;
                                 break;
@@ -1629,6 +1640,7 @@ namespace Tulpep.Boardgent.Utils
                 }
 
                 _logging.Error($"Error calling BIOS: {ErrorMessage}\n\nStack trace: {StackTrace}");
+                throw;
             }
 
             return result;
@@ -2210,8 +2222,8 @@ namespace Tulpep.Boardgent.Utils
 
             results += "-------------------------- Report settings " + Environment.NewLine;
 
-            // Writes empty settings to AD for this computer as part of the diagnostic.
-            var result = _activeDirectoryUtils.SetSettings(computer.ComputerName, "");
+            // Writes the computer's own settings back to AD as part of the diagnostic.
+            var result = _activeDirectoryUtils.SetSettings(computer.ComputerName, computer.Settings);
 
             if (result != null)
             {

@@ -221,7 +221,8 @@ namespace Tulpep.Boardgent.Utils
 
                 files = files.OrderByDescending(x => x).ToList();
 
-                files.Add(first);
+                if (first != null)
+                    files.Add(first);
 
                 return files;
             }

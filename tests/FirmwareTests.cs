@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -97,7 +98,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.True(first.IsValid);
             Assert.True(first.HasPasswordInBios);
             Assert.False(first.IsDefaultPassword);
-            Assert.Equal("Pw0k12:True", Settings.PasswordValidation);
+            Assert.Equal("Protected:True", Settings.PasswordValidation);
             Assert.Equal("True:2", Settings.PasswordInBIOS);
             Assert.Null(RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", @"\Bios"));
             Assert.Equal("Disabled", (string)FirmwareState["settings"]["Password Count Exceeded Error"]);
@@ -145,8 +146,8 @@ namespace Tulpep.Boardgent.Utils.Tests
 
             Assert.False(Check().IsValid);
             Assert.True(Settings.BiosLocked);
-            Assert.Equal("Wrong1:Access Denied", Settings.PasswordValidation);
-            Assert.Equal("Wrong1:Access Denied", RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", @"\Bios"));
+            Assert.Equal("Protected:Access Denied", Settings.PasswordValidation);
+            Assert.Equal("Protected:Access Denied", RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", @"\Bios"));
             Assert.Contains("BIOS management paused", Console(() => _bios.CheckPasswordIsValid(_ad.GetComputerInfo("PC1"))));
         }
 
@@ -161,7 +162,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.True(result.IsValid);
             Assert.Equal("Pw0k12", result.AdPassword);
             Assert.Equal("Pw0k12", _ad.GetComputerInfo("PC1").Password);
-            Assert.Equal("Pw0k12:True", Settings.PasswordValidation);
+            Assert.Equal("Protected:True", Settings.PasswordValidation);
             Assert.Equal("True:1", Settings.PasswordInBIOS);
         }
 
@@ -172,7 +173,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Escrow("Wrong1", ExpiresIn(5), new ComputerBiosSettings());
 
             Assert.False(Check().IsValid);
-            Assert.Equal("Wrong1:2\\1", Settings.PasswordValidation);
+            Assert.Equal("Protected:2\\1", Settings.PasswordValidation);
 
             Policy("LastValidationTimeStampLocal", "", @"\Bios");
             Escrow("Pw0k12", ExpiresIn(5), new ComputerBiosSettings());
@@ -280,7 +281,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         }
 
         [Fact]
-        public void LenovoKeepsThePolicyOrderAndListsTheRestAsExcluded()
+        public async Task LenovoKeepsThePolicyOrderAndListsTheRestAsExcluded()
         {
             EnforcesTheBootOrder("LENOVO", Lenovo, "BootOrderLenovo1", new[] { "NVMe0", "USB" });
 
@@ -294,6 +295,18 @@ namespace Tulpep.Boardgent.Utils.Tests
 
             Assert.Equal("NVMe0:USB HDD;[Excluded from boot order:PXE BOOT]", (string)FirmwareState["settings"]["Boot Order"]);
             Assert.Equal("NVMe0:USB HDD", (string)FirmwareState["settings"]["Automatic Boot Sequence"]);
+
+            // A directory that misses the computer at the first write takes the order at the retry.
+            Machine("LENOVO", Lenovo);
+            Escrow("Pw0k12", ExpiresIn(5), new ComputerBiosSettings());
+            Policy("PasswordLastResultTimeStampLocal", "", @"\Bios");
+            Policy("OrderLastResultTimeStampLocal", "", @"\Bios");
+            var computer = _ad.GetComputerInfo("PC1");
+            var back = AwayForAWhile(Pc1);
+            Console(() => _bios.ModifyBiosBootOrder(computer, "Pw0k12"));
+            await back;
+
+            Assert.Equal("NVMe0:USB HDD;[Excluded from boot order:PXE BOOT]", Settings.FirstBootOrderSetting);
         }
 
         [Fact]
@@ -309,7 +322,11 @@ namespace Tulpep.Boardgent.Utils.Tests
         [Fact]
         public void DellSendsOnlyThePolicyDevicesOfEachList()
         {
-            EnforcesTheBootOrder("Dell Inc.", Dell, "BootOrderDell1", new[] { "USB Storage", "Internal HDD", "Windows Boot Manager" }, DellBoot);
+            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Tulpep\Boardgent\Bios"))
+            {
+                key.SetValue("BootOrderDell3", new[] { "Windows Boot Manager" }, RegistryValueKind.MultiString);
+            }
+            EnforcesTheBootOrder("Dell Inc.", Dell, "BootOrderDell1", new[] { "USB Storage", "Internal HDD" }, DellBoot);
 
             Assert.Equal(new[] { 2, 1, 0, 1, 0 }, ReadHost()["wmi"][@"root\DCIM\SYSMAN"]["DCIM_OrderedComponent"].Select(c => (int)c["AssignedSequence"]));
             Assert.Equal("USB Storage-2-2:Internal HDD-1-1", Settings.FirstBootOrderSetting);
@@ -353,9 +370,9 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Contains("Computer-Password : Has value", results);
             Assert.Contains("Expiration time : " + new DateTime(1970, 1, 1, 0, 16, 40, DateTimeKind.Utc).ToLocalTime(), results);
             Assert.Contains("Report Password " + Environment.NewLine + "Computer Info " + Environment.NewLine + "Computer-ComputerName : PC1", results);
-            Assert.EndsWith("Computer-Settings :  " + Environment.NewLine, results);
+            Assert.EndsWith("Computer-Settings : " + JsonConvert.SerializeObject(new ComputerBiosSettings()) + " " + Environment.NewLine, results);
             Assert.Equal("Pw0k12", _ad.GetComputerInfo("PC1").Password);
-            Assert.Equal("", _ad.GetComputerInfo("PC1").Settings);
+            Assert.Equal(JsonConvert.SerializeObject(new ComputerBiosSettings()), _ad.GetComputerInfo("PC1").Settings);
 
             EditHost(host => ((JObject)host["directory"]["entries"][Pc1]).Remove("boardgentBiosAdmPwdExpirationTime"));
             _bios.Test(_ad.GetComputerInfo("PC1"), ref results);

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -103,6 +105,21 @@ namespace Tulpep.Boardgent.Utils.Tests
             var host = ReadHost();
             change(host);
             File.WriteAllText(HostPath, host.ToString());
+        }
+
+        /// <summary>
+        /// Takes the directory entry away for seven seconds, as a domain controller that has not
+        /// yet replicated it would: a write finds nothing, and the retry 15 s later finds it back.
+        /// </summary>
+        protected Task AwayForAWhile(string dn)
+        {
+            var entry = ReadHost()["directory"]["entries"][dn];
+            EditHost(host => ((JObject)host["directory"]["entries"]).Remove(dn));
+            return Task.Run(() =>
+            {
+                Thread.Sleep(7000);
+                EditHost(host => host["directory"]["entries"][dn] = entry);
+            });
         }
 
         /// <summary>
