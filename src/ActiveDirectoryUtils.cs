@@ -614,8 +614,10 @@ namespace Tulpep.Boardgent.Utils
             {
                 // Port 636 is LDAPS; any bind failure, including certificate or network errors, is
                 // reported as false rather than thrown.
-                LdapConnection Lconnection = new LdapConnection(new LdapDirectoryIdentifier(IPGlobalProperties.GetIPGlobalProperties().DomainName, 636));
-                Lconnection.Bind();
+                using (LdapConnection Lconnection = new LdapConnection(new LdapDirectoryIdentifier(IPGlobalProperties.GetIPGlobalProperties().DomainName, 636)))
+                {
+                    Lconnection.Bind();
+                }
                 _logging.Info("Successful connection with ldap secure");
                 return true;
             }
@@ -692,7 +694,9 @@ namespace Tulpep.Boardgent.Utils
                         searcher.Tombstone = true;
                 // FindOne returns null when nothing matches, which every caller treats as
                 // "computer not found".
-                return searcher?.FindOne();
+                using (myADSearchRoot)
+                using (searcher)
+                    return searcher?.FindOne();
             }
             return null;
         }
@@ -720,6 +724,9 @@ namespace Tulpep.Boardgent.Utils
                     // cannot tell the two apart from an empty result.
                     return null;
                 }
+                using (searcher.SearchRoot)
+                using (searcher)
+                using (srd)
                 foreach (SearchResult result in srd)
                 {
                     // Computers with no operatingsystem value or with "server" anywhere in it,

@@ -25,12 +25,15 @@ namespace Tulpep.Boardgent.Utils
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.CreateNoWindow = true;
                 process.Start();
+                // Both pipes are drained while the program runs, so a full pipe cannot block it.
+                var stdError = process.StandardError.ReadToEndAsync();
+                var stdOutput = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
 
                 var result = new ProcessResponse
                 {
-                    StdOutput = process.StandardOutput.ReadToEnd().Trim(),
-                    StdError = process.StandardError.ReadToEnd().Trim(),
+                    StdOutput = stdOutput.Trim(),
+                    StdError = stdError.Result.Trim(),
                     ExitCode = process.ExitCode
                 };
                 return result;

@@ -117,9 +117,10 @@ namespace Tulpep.Boardgent.Utils
             {
                 try
                 {
-                    computer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings);
-                    if (computer != null)
+                    var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings);
+                    if (savedComputer != null)
                     {
+                        computer = savedComputer;
                         _logging.Info($"Local Admin Password last result saved in AD:\n{computer}");
                         adUpdated = true;
                         break;
@@ -155,9 +156,10 @@ namespace Tulpep.Boardgent.Utils
             {
                 try
                 {
-                    user = _activeDirectoryUtils.SetPassword(user);
-                    if (user != null)
+                    var savedUser = _activeDirectoryUtils.SetPassword(user);
+                    if (savedUser != null)
                     {
+                        user = savedUser;
                         _logging.Info($"Local Admin Password saved in AD:\n{user}");
                         adUpdated = true;
                         break;
@@ -217,9 +219,12 @@ namespace Tulpep.Boardgent.Utils
         /// </summary>
         private static SecurityIdentifier GetComputerSid()
         {
-            var de = new DirectoryEntry($"WinNT://{Environment.MachineName},Computer");
-            var sid = new SecurityIdentifier((byte[])de.Children.Cast<DirectoryEntry>().First().InvokeGet("objectSID"), 0);
-            return sid.AccountDomainSid;
+            using (var de = new DirectoryEntry($"WinNT://{Environment.MachineName},Computer"))
+            using (var first = de.Children.Cast<DirectoryEntry>().First())
+            {
+                var sid = new SecurityIdentifier((byte[])first.InvokeGet("objectSID"), 0);
+                return sid.AccountDomainSid;
+            }
         }
 
         /// <summary>

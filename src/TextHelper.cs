@@ -33,7 +33,10 @@ namespace Tulpep.Boardgent.Utils
             // 8 random bytes per character, read as one UInt64. Example: length 10 uses 80 bytes.
             // Length 0 returns an empty string.
             var bytes = new byte[length * 8];
-            new RNGCryptoServiceProvider().GetBytes(bytes);
+            using (var random = new RNGCryptoServiceProvider())
+            {
+                random.GetBytes(bytes);
+            }
             var result = new char[length];
             for (var i = 0; i < length; i++)
             {

@@ -175,12 +175,16 @@ namespace Tulpep.Boardgent.Utils.Tests
         {
             var withCredentials = new CustomProxyInformation("http://user:pa:ss@proxy.local:8080");
             var plain = new CustomProxyInformation("http://proxy.local:8080");
+            var noScheme = new CustomProxyInformation("user:pw@proxy.local:8080");
 
             Assert.Equal("http://proxy.local:8080", withCredentials.ServerAddress);
             Assert.Equal("user", withCredentials.Credentials.UserName);
             Assert.Equal("pa:ss", withCredentials.Credentials.Password);
             Assert.Equal("http://proxy.local:8080", plain.ServerAddress);
             Assert.Null(plain.Credentials);
+            Assert.Equal("proxy.local:8080", noScheme.ServerAddress);
+            Assert.Equal("user", noScheme.Credentials.UserName);
+            Assert.Equal("pw", noScheme.Credentials.Password);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -38,7 +39,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         }
 
         [Fact]
-        public void AnExpiredPasswordIsChangedAndEscrowed()
+        public async Task AnExpiredPasswordIsChangedAndEscrowed()
         {
             Console(() => _laps.ChangeAdminPasswordAD(_ad.GetUserAndComputerInfo("PC1")));
 
@@ -51,6 +52,17 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal("True", settings.AdminLastResult);
             Assert.Equal(settings.AdminLastResultTimeStamp, settings.AdminLastSuccessResultTimeStamp);
             Assert.Equal(settings.AdminLastResultTimeStamp.ToString(Constants.FormatDatetime), RegKeys.GetBoardgentRegistrySetting("PasswordLastResultTimeStampLocal", @"\LocalAdmin"));
+
+            // A directory that misses the computer at the first write takes the result at the retry.
+            Escrowed(AccountPassword, 1000, new ComputerBiosSettings());
+            Policy("PasswordLastResultTimeStampLocal", "", @"\LocalAdmin");
+            var adInformation = _ad.GetUserAndComputerInfo("PC1");
+            var back = AwayForAWhile(Pc1);
+            Console(() => _laps.ChangeAdminPasswordAD(adInformation));
+            await back;
+
+            Assert.Equal("True", JsonConvert.DeserializeObject<ComputerBiosSettings>(_ad.GetComputerInfo("PC1").Settings).AdminLastResult);
+            Assert.Equal(AccountPassword, _ad.GetUserInfo("PC1").Password);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using Tulpep.Boardgent.Utils.Helpers;
 using Xunit;
 
@@ -125,7 +126,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         }
 
         [Fact]
-        public void CommandsGiveTheirOutputErrorsAndExitCode()
+        public async Task CommandsGiveTheirOutputErrorsAndExitCode()
         {
             Machine("LENOVO");
             var executor = new CommandExecutor();
@@ -138,6 +139,12 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal(3, shell.ExitCode);
             Assert.Equal("LENOVO", powershell.StdOutput);
             Assert.Equal(0, powershell.ExitCode);
+
+            // More output than a pipe holds, on both streams, does not hang the command.
+            var large = Task.Run(() => executor.ExecuteCommand("yes e 2>/dev/null | head -c 100000 1>&2; yes o 2>/dev/null | head -c 100000"));
+            Assert.Same(large, await Task.WhenAny(large, Task.Delay(30000)));
+            Assert.Equal(99999, (await large).StdError.Length);
+            Assert.Equal(99999, (await large).StdOutput.Length);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace Tulpep.Boardgent.Utils.Entities
         {
             if (proxy.Contains("@"))
             {
-                var serverStartPosition = proxy.IndexOf("://") + 3;
+                var serverStartPosition = proxy.Contains("://") ? proxy.IndexOf("://") + 3 : 0;
                 var credentialsEndPosition = proxy.LastIndexOf("@");
                 var credentials = proxy.Substring(serverStartPosition, credentialsEndPosition - serverStartPosition);
                 // Only the first ":" ends the user name, so a password may contain ":".

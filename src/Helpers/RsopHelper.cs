@@ -62,7 +62,7 @@ namespace Tulpep.Boardgent.Utils.Helpers
 
         /// <summary>
         /// Types 1 and 2 are decoded as UTF-16, types 4 and 5 as a 32-bit integer from the first 4
-        /// bytes, and anything else as dash-separated hex.
+        /// bytes (big-endian for 5), and anything else as dash-separated hex.
         /// </summary>
         static private string RegToString(int valueType, byte[] value)
         {
@@ -79,7 +79,7 @@ namespace Tulpep.Boardgent.Utils.Helpers
                     ret = BitConverter.ToInt32(value, 0).ToString();
                     break;
                 case 5:
-                    ret = BitConverter.ToInt32(value, 0).ToString();
+                    ret = System.Net.IPAddress.NetworkToHostOrder(BitConverter.ToInt32(value, 0)).ToString();
                     break;
                 default:
                     ret = BitConverter.ToString(value);

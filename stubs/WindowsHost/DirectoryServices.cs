@@ -373,7 +373,7 @@ namespace System.DirectoryServices
     /// <summary>
     /// Searches the whole subtree of the search root; deleted entries only with Tombstone.
     /// </summary>
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private readonly DirectoryEntry _searchRoot;
         private readonly string _filter;
@@ -383,6 +383,8 @@ namespace System.DirectoryServices
             _searchRoot = searchRoot;
             _filter = filter;
         }
+
+        public DirectoryEntry SearchRoot => _searchRoot;
 
         public StringCollection PropertiesToLoad { get; } = new StringCollection();
 
@@ -419,6 +421,10 @@ namespace System.DirectoryServices
                 results.Add(new SearchResult("LDAP://" + property.Name, loaded));
             }
             return new SearchResultCollection(results);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }
