@@ -47,11 +47,38 @@ namespace Tulpep.Boardgent.Utils
                     // go through the full Encrypt path, which replaces every protector on the
                     // volume. Volumes already encrypted or in progress only get missing protectors
                     // added.
+                    var escrowKeys = false;
                     if (status == ConversionStatus.FullyDecrypted || status == ConversionStatus.DecryptionInProgress || status == ConversionStatus.DecryptionPaused)
                     {
                         var encrypt = Encrypt(volume.Key);
                         volumens.Add(new Volume(volume.Key, encrypt.Item1, encrypt.Item2, encrypt.Item3));
+                        escrowKeys = true;
+                    }
+                    else if (status == ConversionStatus.FullyEncrypted || status == ConversionStatus.EncryptionPaused || status == ConversionStatus.EncryptionInProgress)
+                    {
+                        // Protectors can only be read or added while the volume is unlocked. A
+                        // locked volume is still listed with empty values so the caller can see
+                        // it.
+                        var lockStatus = GetLockStatusVolume(volume.Key);
 
+                        if (lockStatus == LockStatus.Unlocked)
+                        {
+                            // A numerical password that this call adds is escrowed like a new
+                            // encryption; one the volume already had is not written again.
+                            var hadNumericalPassword = GetKeyProtectors(volume.Key).ContainsValue(KeyProtectors.NumericalPassword);
+                            var status2 = AddNumericalAndExternal(volume.Key);
+                            volumens.Add(new Volume(volume.Key, status2.Item1, status2.Item2, null));
+                            escrowKeys = !hadNumericalPassword && !string.IsNullOrEmpty(status2.Item1);
+                        }
+                        else if (lockStatus == LockStatus.Locked)
+                        {
+                            volumens.Add(new Volume(volume.Key, String.Empty, String.Empty, null));
+                            _logging.Error("Error " + volume.Key + " is locked");                                                       
+                        }
+                    }
+
+                    if (escrowKeys)
+                    {
                         // Both strings are rebuilt from the whole list on each pass, so every
                         // directory write carries all volumes encrypted so far, not only this one.
                         // Example for C and D: "C.id1,D.id2". Items come from the encrypted list,
@@ -72,12 +99,12 @@ namespace Tulpep.Boardgent.Utils
                         {
                             try
                             {
-                                // The returned object replaces the caller's reference. If it comes
-                                // back null, the next attempt passes null, and later volumes write
-                                // their strings into the result of the last non-null call.
-                                computer = _activeDirectoryUtils.SetBiclockerPassword(computer);
-                                if (computer != null)
+                                // The returned object replaces the caller's reference only when
+                                // the write succeeded, so a null result leaves it for the retry.
+                                var savedComputer = _activeDirectoryUtils.SetBiclockerPassword(computer);
+                                if (savedComputer != null)
                                 {
+                                    computer = savedComputer;
                                     _logging.Info(String.Format("Bitlocker keys saved in AD: {0}", computer));
                                     break;
                                 }
@@ -93,24 +120,6 @@ namespace Tulpep.Boardgent.Utils
                             Thread.Sleep(15000);
                         }
                     }
-                    else if (status == ConversionStatus.FullyEncrypted || status == ConversionStatus.EncryptionPaused || status == ConversionStatus.EncryptionInProgress)
-                    {
-                        // Protectors can only be read or added while the volume is unlocked. A
-                        // locked volume is still listed with empty values so the caller can see
-                        // it.
-                        var lockStatus = GetLockStatusVolume(volume.Key);
-
-                        if (lockStatus == LockStatus.Unlocked)
-                        {
-                            var status2 = AddNumericalAndExternal(volume.Key);
-                            volumens.Add(new Volume(volume.Key, status2.Item1, status2.Item2, null));
-                        }
-                        else if (lockStatus == LockStatus.Locked)
-                        {
-                            volumens.Add(new Volume(volume.Key, String.Empty, String.Empty, null));
-                            _logging.Error("Error " + volume.Key + " is locked");                                                       
-                        }
-                    }                   
                 }
 
                 foreach (var item in volumens)
@@ -591,6 +600,10 @@ namespace Tulpep.Boardgent.Utils
                                                     throw new Exception(String.Format("Error protecting with numerical password {0} - {1}", driveLetter, outRes));
                                                 }
                                             }
+                                            else
+                                            {
+                                                throw new Exception(String.Format("Error protecting with passphrase {0} - {1}", driveLetter, outRes));
+                                            }
                                         }
                                         else
                                         {
@@ -618,10 +631,17 @@ namespace Tulpep.Boardgent.Utils
                                             inParam = mgmtObject.GetMethodParameters("Encrypt");
                                             outParam = mgmtObject.InvokeMethod("Encrypt", inParam, null);
                                             outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                                            var encryptRes = outRes;
 
                                             inParam = mgmtObject.GetMethodParameters("EnableKeyProtectors");
                                             outParam = mgmtObject.InvokeMethod("EnableKeyProtectors", inParam, null);
                                             outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                                            // Protectors are enabled again even when encryption was
+                                            // refused, and the refusal is then raised as an error.
+                                            if (encryptRes != (int)BitlockerErrorCode.TPM_E_SUCCESS)
+                                            {
+                                                throw new Exception(String.Format("Error encrypting {0} - {1}", driveLetter, encryptRes));
+                                            }
                                             if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                             {
                                                 inParam = mgmtObject.GetMethodParameters("GetKeyProtectorNumericalPassword");
@@ -821,7 +841,7 @@ namespace Tulpep.Boardgent.Utils
                         var outParam = mgmtObject.InvokeMethod("GetIdentificationField", inParam, null);
 
                         var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                        var identificationField = outParam["IdentificationField"].ToString();
+                        var identificationField = outParam["IdentificationField"]?.ToString();
 
                         if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                         {

@@ -353,7 +353,7 @@ namespace Tulpep.Boardgent.Utils
                 string PasswordAttributeName = (string)RegKeys.GetBoardgentRegistrySetting(AttributeBitlockerKeyRegname, "");
                 if (!string.IsNullOrWhiteSpace(PasswordAttributeName))
                     return PasswordAttributeName;
-                return AttributeAccountPasswordDefault;
+                return AttributeBitlockerKeyPackageDefault;
             }
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Tulpep.Boardgent.Utils.Entities;
 using Xunit;
@@ -12,6 +13,7 @@ namespace Tulpep.Boardgent.Utils.Tests
     /// </summary>
     public class BitlockerTests : TestHost
     {
+        private const string Pc1 = "CN=PC1,OU=Workstations,DC=corp,DC=local";
         private readonly ActiveDirectoryUtils _ad;
         private readonly BitlockerCommunication _bitlocker;
 
@@ -75,9 +77,22 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal((string)Protector(g, 3)["numericalPassword"], volumes[2].Key);
             Assert.Equal(new[] { "", "" }, new[] { volumes[3].Key, volumes[3].DriveId });
             Assert.Equal(0, (int)Volume("E:")["ConversionStatus"]);
-            var pc = ReadHost()["directory"]["entries"]["CN=PC1,OU=Workstations,DC=corp,DC=local"];
-            Assert.Equal($"C:.{volumes[0].DriveId},D:.{volumes[1].DriveId}", (string)pc["msFVE-RecoveryGuid"][0]);
-            Assert.Equal($"C:.{volumes[0].Key}.,D:.{volumes[1].Key}.{volumes[1].PwdFixedBitlocker}", (string)pc["msFVE-RecoveryPassword"][0]);
+            var pc = ReadHost()["directory"]["entries"][Pc1];
+            Assert.Equal($"C:.{volumes[0].DriveId},D:.{volumes[1].DriveId},G:.{volumes[2].DriveId}", (string)pc["msFVE-RecoveryGuid"][0]);
+            Assert.Equal($"C:.{volumes[0].Key}.,D:.{volumes[1].Key}.{volumes[1].PwdFixedBitlocker},G:.{volumes[2].Key}.", (string)pc["msFVE-RecoveryPassword"][0]);
+        }
+
+        [Fact]
+        public async Task ADirectoryThatMissesTheComputerAtFirstGetsTheKeysAtTheRetry()
+        {
+            Policy("BitlockerEnabled", 1);
+            var computer = _ad.GetComputerInfo("PC1");
+            var back = AwayForAWhile(Pc1);
+
+            var volumes = _bitlocker.Listkeys(computer);
+            await back;
+
+            Assert.Equal($"C:.{volumes[0].DriveId},D:.{volumes[1].DriveId},G:.{volumes[2].DriveId}", (string)ReadHost()["directory"]["entries"][Pc1]["msFVE-RecoveryGuid"][0]);
         }
 
         [Fact]
@@ -105,6 +120,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.True(_bitlocker.LockVolumen("H:"));
             Assert.False((bool)Volume("H:")["AutoUnlock"]);
             Assert.Equal(1, (int)Volume("H:")["LockStatus"]);
+            Assert.False(_bitlocker.GetIdentifierField("H:"));
             Assert.False(_bitlocker.LockVolumen("C:"));
 
             Assert.False(_bitlocker.Decrypt("D:"));

@@ -158,6 +158,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal("boardgentSettings", Constants.SettingsAttributeName);
             Assert.Equal("msFVE-RecoveryPassword", Constants.RecoveryPassword);
             Assert.Equal("", Constants.BiosPasswordHistoryAttributeName);
+            Assert.Equal("KeyPackage", Constants.BitlockerAttributeName);
 
             Policy(Constants.AttributeBiosPasswordRegname, "customBiosPwd");
             Policy(Constants.AttributeBiosSettingsRegname, " ");
