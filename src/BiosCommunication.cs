@@ -1640,7 +1640,6 @@ namespace Tulpep.Boardgent.Utils
                 }
 
                 _logging.Error($"Error calling BIOS: {ErrorMessage}\n\nStack trace: {StackTrace}");
-                throw;
             }
 
             return result;
