@@ -572,7 +572,7 @@ namespace Tulpep.Boardgent.Utils
                     // Up to 5 AD writes spaced 15 s apart, which is about 75 s at most; the same
                     // pattern is used for every AD write in this class.
                     var retry = 0;
-                    while (retry < 5)
+                    while (retry < Constants.RetiresToReportAD)
                     {
                         try
                         {
@@ -591,7 +591,7 @@ namespace Tulpep.Boardgent.Utils
                         }
 
                         retry++;
-                        Thread.Sleep(1000 * 15);
+                        Thread.Sleep(Constants.TimeToSleep);
                     }
 
                     return result;
@@ -713,7 +713,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     var retry = 0;
                     var savedValidationResult = false;
-                    while (retry < 5)
+                    while (retry < Constants.RetiresToReportAD)
                     {
                         try
                         {
@@ -744,7 +744,7 @@ namespace Tulpep.Boardgent.Utils
                         }
 
                         retry++;
-                        Thread.Sleep(1000 * 15);
+                        Thread.Sleep(Constants.TimeToSleep);
                     }
 
                     // If AD could not be given the working password, validation is reported as
@@ -799,7 +799,7 @@ namespace Tulpep.Boardgent.Utils
                 var settings = JsonConvert.SerializeObject(biosSettings);
 
                 var retrySave = 0;
-                while (retrySave < 5)
+                while (retrySave < Constants.RetiresToReportAD)
                 {
                     try
                     {
@@ -819,7 +819,7 @@ namespace Tulpep.Boardgent.Utils
                     }
 
                     retrySave++;
-                    Thread.Sleep(1000 * 15);
+                    Thread.Sleep(Constants.TimeToSleep);
                 }
 
                 _logging.Info("Current Settings: " + TextHelper.ParseComputerSettings(biosSettings));
@@ -889,7 +889,7 @@ namespace Tulpep.Boardgent.Utils
                     return;
                 }
 
-                var days = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\Bios") ?? 15;
+                var days = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\Bios") ?? Constants.PasswordAgeDaysDefaultValue;
                 // Rotation happens only when the AD expiry or the policy age has passed and the
                 // machine has restarted since the last password change.
                 if (!IsBiosPasswordExpired(computer, days))
@@ -900,8 +900,8 @@ namespace Tulpep.Boardgent.Utils
 
                 _logging.Info("Current Settings: " + TextHelper.ParseComputerSettings(biosSettings));
 
-                var complexity = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordComplexity", "\\Bios") ?? 3;
-                var length = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordLength", "\\Bios") ?? 10;
+                var complexity = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordComplexity", "\\Bios") ?? Constants.PasswordComplexityDefaultValue;
+                var length = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordLength", "\\Bios") ?? Constants.PasswordLengthDefaultValue;
                 // Complexity is capped at 3. Defaults: 15 days, complexity 3, length 10.
                 var newPassword = TextHelper.GetRandomAlphanumericString(length, complexity > 3 ? 3 : complexity);
 
@@ -926,7 +926,7 @@ namespace Tulpep.Boardgent.Utils
 
                 var retrySaving = 0;
                 bool savedStart = false;
-                while (retrySaving < 5)
+                while (retrySaving < Constants.RetiresToReportAD)
                 {
                     try
                     {
@@ -945,7 +945,7 @@ namespace Tulpep.Boardgent.Utils
                     }
 
                     retrySaving++;
-                    Thread.Sleep(1000 * 15);
+                    Thread.Sleep(Constants.TimeToSleep);
                 }
 
                 // If AD could not be updated, the BIOS is not touched, so AD and BIOS never
@@ -973,7 +973,7 @@ namespace Tulpep.Boardgent.Utils
                         biosSettings.LastPassword = oldPassword;
                         var settings2 = JsonConvert.SerializeObject(biosSettings);
                         var retryBackup = 0;
-                        while (retryBackup < 5)
+                        while (retryBackup < Constants.RetiresToReportAD)
                         {
                             try
                             {
@@ -991,7 +991,7 @@ namespace Tulpep.Boardgent.Utils
                             }
 
                             retryBackup++;
-                            Thread.Sleep(1000 * 15);
+                            Thread.Sleep(Constants.TimeToSleep);
                         }
                     }
                 }
@@ -1016,7 +1016,7 @@ namespace Tulpep.Boardgent.Utils
                     computer.Settings = JsonConvert.SerializeObject(biosSettings);
 
                     var retryLast = 0;
-                    while (retryLast < 5)
+                    while (retryLast < Constants.RetiresToReportAD)
                     {
                         try
                         {
@@ -1035,7 +1035,7 @@ namespace Tulpep.Boardgent.Utils
                         }
 
                         retryLast++;
-                        Thread.Sleep(1000 * 15);
+                        Thread.Sleep(Constants.TimeToSleep);
                     }
 
                     // Written without checking the AD rollback result, using the same now value as
@@ -1352,7 +1352,7 @@ namespace Tulpep.Boardgent.Utils
 
                     var settingsWithBootOrder = JsonConvert.SerializeObject(biosSettings);
 
-                    while (retry < 5)
+                    while (retry < Constants.RetiresToReportAD)
                     {
                         try
                         {
@@ -1372,7 +1372,7 @@ namespace Tulpep.Boardgent.Utils
                         }
 
                         retry++;
-                        Thread.Sleep(1000 * 15);
+                        Thread.Sleep(Constants.TimeToSleep);
                     }
                 }
                 else
@@ -1382,7 +1382,7 @@ namespace Tulpep.Boardgent.Utils
 
                     var settingsNoBootOrder = JsonConvert.SerializeObject(biosSettings);
 
-                    while (retry < 5)
+                    while (retry < Constants.RetiresToReportAD)
                     {
                         try
                         {
@@ -1402,7 +1402,7 @@ namespace Tulpep.Boardgent.Utils
                         }
 
                         retry++;
-                        Thread.Sleep(1000 * 15);
+                        Thread.Sleep(Constants.TimeToSleep);
                     }
                 }
                 // The local timestamp is written only after AD accepted the settings. It is
@@ -1517,7 +1517,7 @@ namespace Tulpep.Boardgent.Utils
             }
 
             if (passwordValidDays == null)
-                passwordValidDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\Bios") ?? 15;
+                passwordValidDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\Bios") ?? Constants.PasswordAgeDaysDefaultValue;
 
             var policyExpirationTime = DateTime.MinValue;
             // The last success time takes priority; the last attempt time is used only when no
@@ -2170,9 +2170,9 @@ namespace Tulpep.Boardgent.Utils
             results += string.Format("Password age days Regkey : {0} {1}", days, Environment.NewLine);
 
             var pwdEnabled = passwordAdminEnabled.GetValueOrDefault() != 0;
-            var complexityvalue = complexity ?? 3;
-            var lengthvalue = length ?? 10;
-            var days1 = days ?? 15;
+            var complexityvalue = complexity ?? Constants.PasswordComplexityDefaultValue;
+            var lengthvalue = length ?? Constants.PasswordLengthDefaultValue;
+            var days1 = days ?? Constants.PasswordAgeDaysDefaultValue;
             var fbi = passwordFeatureEnabled.GetValueOrDefault() != 0;
 
             results += "-------------------------- " + Environment.NewLine;

@@ -95,7 +95,7 @@ namespace Tulpep.Boardgent.Utils
                         // result and a thrown exception both count as a failed attempt. After the
                         // last failure the keys stay only in memory and the loop moves on.
                         int attempts = 0;
-                        while (attempts < 5)
+                        while (attempts < Constants.RetiresToReportAD)
                         {
                             try
                             {
@@ -117,7 +117,7 @@ namespace Tulpep.Boardgent.Utils
                             attempts++;
                             // The wait runs only after a failed attempt, because success leaves
                             // the loop through the break.
-                            Thread.Sleep(15000);
+                            Thread.Sleep(Constants.TimeToSleep);
                         }
                     }
                 }
@@ -301,7 +301,7 @@ namespace Tulpep.Boardgent.Utils
                                 inParam["VolumeKeyProtectorID"] = keyProtectors.FirstOrDefault(x => x.Value == KeyProtectors.ExternalKey).Key;
                                 outRes = UInt32.Parse(mgmtObject.InvokeMethod("EnableAutoUnlock", inParam, null)["ReturnValue"].ToString());
                             }
-                            else if (outRes != (int)BitlockerErrorCode.TPM_E_SUCCESS && outRes != 0x80310019u)
+                            else if (outRes != (int)BitlockerErrorCode.TPM_E_SUCCESS && outRes != Constants.ResponseVolumeWithOS)
                             {
                                 throw new Exception(String.Format("Error adding auto unlock {0} - {1}", driveLetter, outRes));
                             }
@@ -396,7 +396,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             ret = (ConversionStatus)(int)UInt32.Parse(outParam["ConversionStatus"].ToString());
                         }
-                        else if (outRes == 0x80310000u)
+                        else if (outRes == Constants.ResponseVolumeLocked)
                         {
                             ret = ConversionStatus.FullyEncrypted;
                         }
@@ -527,14 +527,14 @@ namespace Tulpep.Boardgent.Utils
                                     outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
                                     // Besides success, this code also lets deletion go ahead. Any
                                     // other failure takes the chip-protector path below instead.
-                                    if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == 0x80310017u)
+                                    if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == Constants.ResponseAutomaticUnlockDisabled)
                                     {
                                         inParam = mgmtObject.GetMethodParameters("DeleteKeyProtectors");
                                         outParam = mgmtObject.InvokeMethod("DeleteKeyProtectors", inParam, null);
                                         outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
                                         // Deletion is treated as successful for this code as well
                                         // as for success. Any other code is raised as an error.
-                                        if (outRes == 0x8028400Fu || outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
+                                        if (outRes == Constants.ResponseWithoutTPM || outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                         {                                                                                        
                                             // Ten characters; the meaning of the second argument
                                             // is defined by TextHelper. The value is returned as
@@ -703,13 +703,13 @@ namespace Tulpep.Boardgent.Utils
                         var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
 
                         // This code is accepted alongside success, so the decryption continues.
-                        if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == 0x80310028u)
+                        if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == Constants.ResponseRequireVolumenWithOS)
                         {
                             inParam = mgmtObject.GetMethodParameters("DisableAutoUnlock");
                             outParam = mgmtObject.InvokeMethod("DisableAutoUnlock", inParam, null);
                             outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
                             // Either listed code is accepted alongside success before decrypting.
-                            if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == 0x80310019u || outRes == 0x80310017u)
+                            if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS || outRes == Constants.ResponseVolumeWithOS || outRes == Constants.ResponseAutomaticUnlockDisabled)
                             {
                                 inParam = mgmtObject.GetMethodParameters("Decrypt");
                                 outParam = mgmtObject.InvokeMethod("Decrypt", inParam, null);

@@ -47,7 +47,7 @@ namespace Tulpep.Boardgent.Utils
 
             // A missing AdmUserPwdEnabled value counts as 0, so rotation is off unless policy
             // turns it on.
-            var usePasshwordAdministration = Convert.ToBoolean((int?)RegKeys.GetBoardgentRegistrySetting("AdmUserPwdEnabled") ?? 0);
+            var usePasshwordAdministration = Convert.ToBoolean((int?)RegKeys.GetBoardgentRegistrySetting("AdmUserPwdEnabled") ?? Constants.EnableLocalAdminDefaultValue);
             _logging.Info("Local Password Administration enabled: " + usePasshwordAdministration);
             if (!usePasshwordAdministration)
                 return;
@@ -69,7 +69,7 @@ namespace Tulpep.Boardgent.Utils
             }
 
             // Defaults when a policy value is absent: 15 days, complexity 3, length 10.
-            var passwordAgeDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\LocalAdmin") ?? 15;
+            var passwordAgeDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\LocalAdmin") ?? Constants.PasswordAgeDaysDefaultValue;
             if (!IsAdminPasswordExpired(adInformation, passwordAgeDays))
             {
                 _logging.Info("Admin Password not expired");
@@ -82,8 +82,8 @@ namespace Tulpep.Boardgent.Utils
             // storage failure then keeps the new password locally.
             var rollbackPassword = string.IsNullOrWhiteSpace(user.Password) ? string.Empty : user.Password;
             var adminAccountName = (string)RegKeys.GetBoardgentRegistrySetting("AdminAccountName", "\\LocalAdmin");
-            var passwordComplexity = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordComplexity", "\\LocalAdmin") ?? 3;
-            var passwordLength = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordLength", "\\LocalAdmin") ?? 10;
+            var passwordComplexity = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordComplexity", "\\LocalAdmin") ?? Constants.PasswordComplexityDefaultValue;
+            var passwordLength = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordLength", "\\LocalAdmin") ?? Constants.PasswordLengthDefaultValue;
             var newPassword = TextHelper.GetRandomAlphanumericString(passwordLength, passwordComplexity);
 
             // The registry reader returns null for blank strings too, so empty names also fall
@@ -113,7 +113,7 @@ namespace Tulpep.Boardgent.Utils
             var adUpdated = false;
             // Up to 5 attempts with 15 s after each failed one. This blocks the thread for about
             // 75 s in the worst case.
-            while (retries < 5)
+            while (retries < Constants.RetiresToReportAD)
             {
                 try
                 {
@@ -131,7 +131,7 @@ namespace Tulpep.Boardgent.Utils
                     _logging.Error("Error saving local admin password last result in AD");
                 }
                 retries++;
-                Thread.Sleep(15000);
+                Thread.Sleep(Constants.TimeToSleep);
             }
             // The local stamp only moves forward once the directory has accepted the settings, so
             // the two copies advance together.
@@ -152,7 +152,7 @@ namespace Tulpep.Boardgent.Utils
 
             retries = 0;
             adUpdated = false;
-            while (retries < 5)
+            while (retries < Constants.RetiresToReportAD)
             {
                 try
                 {
@@ -170,7 +170,7 @@ namespace Tulpep.Boardgent.Utils
                     _logging.Error("Error saving local admin password in AD");
                 }
                 retries++;
-                Thread.Sleep(15000);
+                Thread.Sleep(Constants.TimeToSleep);
             }
             if (adUpdated)
             {
@@ -199,7 +199,7 @@ namespace Tulpep.Boardgent.Utils
             var computerBiosSettings = JsonConvert.DeserializeObject<ComputerBiosSettings>(adInformation.Item2.Settings ?? string.Empty);
             if (!passwordValidDays.HasValue)
             {
-                passwordValidDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\LocalAdmin") ?? 15;
+                passwordValidDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\LocalAdmin") ?? Constants.PasswordAgeDaysDefaultValue;
             }
 
             // Example: last result on day 1 with 15 days allowed expires on day 16. Missing
@@ -314,7 +314,7 @@ namespace Tulpep.Boardgent.Utils
             var useLocalAccountPasswordAdministration = (int?)RegKeys.GetBoardgentRegistrySetting("AdmUserPwdEnabled");
             results += $"Windows local admin magenement enable Regkey : {useLocalAccountPasswordAdministration} {Environment.NewLine}";
 
-            var useLocalAccountPasswordAdministrationB = Convert.ToBoolean(useLocalAccountPasswordAdministration ?? 0);
+            var useLocalAccountPasswordAdministrationB = Convert.ToBoolean(useLocalAccountPasswordAdministration ?? Constants.EnableLocalAdminDefaultValue);
             var adminAccountName = (string)RegKeys.GetBoardgentRegistrySetting("AdminAccountName", "\\LocalAdmin");
             results += "Windows UserName Regkey : " + adminAccountName + " " + Environment.NewLine;
             var userName = adminAccountName ?? null;
@@ -325,13 +325,13 @@ namespace Tulpep.Boardgent.Utils
 
             var passwordComplexity = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordComplexity", "\\LocalAdmin");
             results += $"Password complexity Regkey : {passwordComplexity} {Environment.NewLine}";
-            var passwordComplexityI = passwordComplexity ?? 3;
+            var passwordComplexityI = passwordComplexity ?? Constants.PasswordComplexityDefaultValue;
             var passwordLength = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordLength", "\\LocalAdmin");
             results += $"Password Length Regkey : {passwordLength} {Environment.NewLine}";
-            var passwordLengthI = passwordLength ?? 10;
+            var passwordLengthI = passwordLength ?? Constants.PasswordLengthDefaultValue;
             var passwordAgeDays = (int?)RegKeys.GetBoardgentRegistrySetting("PasswordAgeDays", "\\LocalAdmin");
             results += $"Password age days Regkey : {passwordAgeDays} {Environment.NewLine}";
-            var passwordAgeDaysI = passwordAgeDays ?? 15;
+            var passwordAgeDaysI = passwordAgeDays ?? Constants.PasswordAgeDaysDefaultValue;
 
             results += "-------------------------- " + Environment.NewLine;
             results += $"Windows local admin magenement enable : {useLocalAccountPasswordAdministrationB} {Environment.NewLine}";
