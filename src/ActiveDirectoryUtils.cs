@@ -278,7 +278,7 @@ namespace Tulpep.Boardgent.Utils
 
                 // Set when the attribute already exists; in that case the class is assumed to list
                 // it already and the mayContain step is skipped.
-                bool first = false;
+                bool settingsExists = false;
                 AddRequest recordSettings = new AddRequest();
                 recordSettings.DistinguishedName = $"cn={AttributeSettings},{schema}";
                 recordSettings.Attributes.Add(new DirectoryAttribute("ldapDisplayName", AttributeSettings));
@@ -304,26 +304,26 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (ex.Response.ResultCode == ResultCode.EntryAlreadyExists)
                     {
-                        first = true;
+                        settingsExists = true;
                     }
                     else
                     {
                         throw;
                     }
                 }
-                if (!first)
+                if (!settingsExists)
                 {
                     ReloadSchema(conn);
-                    ModifyRequest modifyCompInfo = new ModifyRequest();
-                    modifyCompInfo.DistinguishedName = $"cn=computer,{schema}";
-                    DirectoryAttributeModification newAttributeCompBios = new DirectoryAttributeModification();
-                    newAttributeCompBios.Name = "mayContain";
-                    newAttributeCompBios.Operation = DirectoryAttributeOperation.Add;
-                    newAttributeCompBios.Add(AttributeSettings);
-                    modifyCompInfo.Modifications.Add(newAttributeCompBios);
+                    ModifyRequest modifyComputerClass = new ModifyRequest();
+                    modifyComputerClass.DistinguishedName = $"cn=computer,{schema}";
+                    DirectoryAttributeModification mayContainModification = new DirectoryAttributeModification();
+                    mayContainModification.Name = "mayContain";
+                    mayContainModification.Operation = DirectoryAttributeOperation.Add;
+                    mayContainModification.Add(AttributeSettings);
+                    modifyComputerClass.Modifications.Add(mayContainModification);
                     try
                     {
-                        conn.SendRequest(modifyCompInfo);
+                        conn.SendRequest(modifyComputerClass);
                     }
                     catch (DirectoryOperationException ex)
                     {
@@ -343,7 +343,7 @@ namespace Tulpep.Boardgent.Utils
             using (LdapConnection conn = GetLdapConnection())
             {
                 string schema = GetSchemaName(conn);
-                bool first = false, second = false;
+                bool expirationExists = false, passwordExists = false;
                 AddRequest exRecord = new AddRequest();
                 exRecord.DistinguishedName = $"cn={AttributeBiosExp},{schema}";
                 exRecord.Attributes.Add(new DirectoryAttribute("ldapDisplayName", AttributeBiosExp));
@@ -365,7 +365,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (ex.Response.ResultCode == ResultCode.EntryAlreadyExists)
                     {
-                        first = true;
+                        expirationExists = true;
                     }
                     else
                     {
@@ -393,7 +393,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (ex.Response.ResultCode == ResultCode.EntryAlreadyExists)
                     {
-                        second = true;
+                        passwordExists = true;
                     }
                     else
                     {
@@ -402,29 +402,29 @@ namespace Tulpep.Boardgent.Utils
                 }
                 // Only newly created attributes are added to the computer class, so a rerun after
                 // a partial failure finishes the missing one without resending existing values.
-                if (!first || !second)
+                if (!expirationExists || !passwordExists)
                 {
                     ReloadSchema(conn);
-                    ModifyRequest modifyCompInfo = new ModifyRequest();
-                    modifyCompInfo.DistinguishedName = $"cn=computer,{schema}";
-                    DirectoryAttributeModification newAttributeCompBios = new DirectoryAttributeModification();
-                    newAttributeCompBios.Name = "mayContain";
-                    newAttributeCompBios.Operation = DirectoryAttributeOperation.Add;
-                    if (!first)
+                    ModifyRequest modifyComputerClass = new ModifyRequest();
+                    modifyComputerClass.DistinguishedName = $"cn=computer,{schema}";
+                    DirectoryAttributeModification mayContainModification = new DirectoryAttributeModification();
+                    mayContainModification.Name = "mayContain";
+                    mayContainModification.Operation = DirectoryAttributeOperation.Add;
+                    if (!expirationExists)
                     {
-                        newAttributeCompBios.Add(AttributeBiosExp);
+                        mayContainModification.Add(AttributeBiosExp);
                     }
-                    if (!second)
+                    if (!passwordExists)
                     {
-                        newAttributeCompBios.Add(AttributeBiosPwd);
+                        mayContainModification.Add(AttributeBiosPwd);
                     }
-                    modifyCompInfo.Modifications.Add(newAttributeCompBios);
+                    modifyComputerClass.Modifications.Add(mayContainModification);
                     try
                     {
                         // This modify has no EntryAlreadyExists tolerance, unlike
                         // ProcessRecordAddSettings, so an attribute created earlier but not yet
                         // attached still makes the request fail if the other one is attached.
-                        conn.SendRequest(modifyCompInfo);
+                        conn.SendRequest(modifyComputerClass);
                     }
                     catch (DirectoryOperationException)
                     {
@@ -439,7 +439,7 @@ namespace Tulpep.Boardgent.Utils
             using (LdapConnection conn = GetLdapConnection())
             {
                 string schema = GetSchemaName(conn);
-                bool first = false, second = false;
+                bool passwordExists = false, expirationExists = false;
                 AddRequest pwdRecord = new AddRequest();
                 pwdRecord.DistinguishedName = $"cn={AttributeWindowsPwd},{schema}";
                 pwdRecord.Attributes.Add(new DirectoryAttribute("ldapDisplayName", AttributeWindowsPwd));
@@ -463,7 +463,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (ex.Response.ResultCode == ResultCode.EntryAlreadyExists)
                     {
-                        first = true;
+                        passwordExists = true;
                     }
                     else
                     {
@@ -492,33 +492,33 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (ex.Response.ResultCode == ResultCode.EntryAlreadyExists)
                     {
-                        second = true;
+                        expirationExists = true;
                     }
                     else
                     {
                         throw;
                     }
                 }
-                if (!first || !second)
+                if (!passwordExists || !expirationExists)
                 {
                     ReloadSchema(conn);
-                    ModifyRequest modifyCompInfo = new ModifyRequest();
-                    modifyCompInfo.DistinguishedName = $"cn=computer,{schema}";
-                    DirectoryAttributeModification newAttributeCompBios = new DirectoryAttributeModification();
-                    newAttributeCompBios.Name = "mayContain";
-                    newAttributeCompBios.Operation = DirectoryAttributeOperation.Add;
-                    if (!first)
+                    ModifyRequest modifyComputerClass = new ModifyRequest();
+                    modifyComputerClass.DistinguishedName = $"cn=computer,{schema}";
+                    DirectoryAttributeModification mayContainModification = new DirectoryAttributeModification();
+                    mayContainModification.Name = "mayContain";
+                    mayContainModification.Operation = DirectoryAttributeOperation.Add;
+                    if (!passwordExists)
                     {
-                        newAttributeCompBios.Add(AttributeWindowsPwd);
+                        mayContainModification.Add(AttributeWindowsPwd);
                     }
-                    if (!second)
+                    if (!expirationExists)
                     {
-                        newAttributeCompBios.Add(AttributeWindowsExp);
+                        mayContainModification.Add(AttributeWindowsExp);
                     }
-                    modifyCompInfo.Modifications.Add(newAttributeCompBios);
+                    modifyComputerClass.Modifications.Add(mayContainModification);
                     try
                     {
-                        conn.SendRequest(modifyCompInfo);
+                        conn.SendRequest(modifyComputerClass);
                     }
                     catch (DirectoryOperationException)
                     {
@@ -529,7 +529,7 @@ namespace Tulpep.Boardgent.Utils
             }
         }
         /// <summary>
-        /// Grants Authenticated Users read and write on each custom attribute of computer objects
+        /// Grants Principal Self read and write on each custom attribute of computer objects
         /// below the unit named in OUName; attributes not found on the computer class are skipped
         /// silently.
         /// </summary>
@@ -537,13 +537,13 @@ namespace Tulpep.Boardgent.Utils
         {
             using (LdapConnection conn = GetLdapConnection())
             {
-                using (DirectoryEntry pc = GetRootLdapConnection(Enums.SearchType.Group, OUName)?.GetDirectoryEntry())
+                using (DirectoryEntry unit = GetRootLdapConnection(Enums.SearchType.Group, OUName)?.GetDirectoryEntry())
                 {
-                    if (pc != null)
+                    if (unit != null)
                     {
                         // S-1-5-10 is the well-known Principal Self SID, so each computer account
                         // gains rights only on its own object.
-                        var ntAuthUsers = new SecurityIdentifier("S-1-5-10");
+                        var principalSelf = new SecurityIdentifier("S-1-5-10");
                         DirectoryContext context = new DirectoryContext(DirectoryContextType.Forest, IPGlobalProperties.GetIPGlobalProperties().DomainName);
                         Guid? aclid_AttBiosExp = null, aclid_AttBiosPwd = null, aclid_AttSettings = null, aclid_AttWinPwd = null, aclid_AttWinExp = null, aclid_computer = null;
                         using (var schema = ActiveDirectorySchema.GetSchema(context))
@@ -570,34 +570,34 @@ namespace Tulpep.Boardgent.Utils
                                 // Inheritance All with the computer class GUID as the inherited
                                 // object type limits the rule to computer objects in the unit and
                                 // all its descendants.
-                                var rule = new ActiveDirectoryAccessRule(ntAuthUsers, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttBiosExp.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
-                                pc.ObjectSecurity.AddAccessRule(rule);
+                                var rule = new ActiveDirectoryAccessRule(principalSelf, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttBiosExp.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
+                                unit.ObjectSecurity.AddAccessRule(rule);
                             }
                             if (aclid_AttBiosPwd != null)
                             {
-                                var rule = new ActiveDirectoryAccessRule(ntAuthUsers, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttBiosPwd.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
-                                pc.ObjectSecurity.AddAccessRule(rule);
+                                var rule = new ActiveDirectoryAccessRule(principalSelf, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttBiosPwd.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
+                                unit.ObjectSecurity.AddAccessRule(rule);
                             }
                             if (aclid_AttSettings != null)
                             {
-                                var rule = new ActiveDirectoryAccessRule(ntAuthUsers, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttSettings.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
-                                pc.ObjectSecurity.AddAccessRule(rule);
+                                var rule = new ActiveDirectoryAccessRule(principalSelf, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttSettings.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
+                                unit.ObjectSecurity.AddAccessRule(rule);
                             }
                             if (aclid_AttWinPwd != null)
                             {
-                                var rule = new ActiveDirectoryAccessRule(ntAuthUsers, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttWinPwd.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
-                                pc.ObjectSecurity.AddAccessRule(rule);
+                                var rule = new ActiveDirectoryAccessRule(principalSelf, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttWinPwd.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
+                                unit.ObjectSecurity.AddAccessRule(rule);
                             }
                             if (aclid_AttWinExp != null)
                             {
-                                var rule = new ActiveDirectoryAccessRule(ntAuthUsers, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttWinExp.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
-                                pc.ObjectSecurity.AddAccessRule(rule);
+                                var rule = new ActiveDirectoryAccessRule(principalSelf, ActiveDirectoryRights.ReadProperty | ActiveDirectoryRights.WriteProperty, AccessControlType.Allow, aclid_AttWinExp.Value, ActiveDirectorySecurityInheritance.All, aclid_computer.Value);
+                                unit.ObjectSecurity.AddAccessRule(rule);
                             }
-                            pc.CommitChanges();
+                            unit.CommitChanges();
                         }
-                        // The using block also disposes pc; the explicit call runs first and the
+                        // The using block also disposes unit; the explicit call runs first and the
                         // second dispose is a no-op.
-                        pc.Dispose();
+                        unit.Dispose();
                         return;
                     }
                     // Reached when no organizational unit matches OUName.
@@ -614,9 +614,9 @@ namespace Tulpep.Boardgent.Utils
             {
                 // Port 636 is LDAPS; any bind failure, including certificate or network errors, is
                 // reported as false rather than thrown.
-                using (LdapConnection Lconnection = new LdapConnection(new LdapDirectoryIdentifier(IPGlobalProperties.GetIPGlobalProperties().DomainName, 636)))
+                using (LdapConnection connection = new LdapConnection(new LdapDirectoryIdentifier(IPGlobalProperties.GetIPGlobalProperties().DomainName, 636)))
                 {
-                    Lconnection.Bind();
+                    connection.Bind();
                 }
                 _logging.Info("Successful connection with ldap secure");
                 return true;
@@ -752,9 +752,9 @@ namespace Tulpep.Boardgent.Utils
             ModifyRequest request = new ModifyRequest();
             // Writing SchemaUpdateNow=1 to the rootDSE, which an empty distinguished name
             // addresses, asks the server to reload its schema cache at once.
-            DirectoryAttributeModification dam = new DirectoryAttributeModification() { Name = "SchemaUpdateNow", Operation = DirectoryAttributeOperation.Add };
-            dam.Add("1");
-            request.Modifications.Add(dam);
+            DirectoryAttributeModification modification = new DirectoryAttributeModification() { Name = "SchemaUpdateNow", Operation = DirectoryAttributeOperation.Add };
+            modification.Add("1");
+            request.Modifications.Add(modification);
             conn.SendRequest(request);
         }
         #endregion

@@ -535,24 +535,24 @@ namespace Tulpep.Boardgent.Utils
                 if (biosSettings == null)
                     biosSettings = new ComputerBiosSettings();
 
-                var regKey = (string)RegKeys.GetBoardgentRegistrySetting("PasswordLastResultTimeStampLocal", "\\Bios");
+                var localTimestamp = (string)RegKeys.GetBoardgentRegistrySetting("PasswordLastResultTimeStampLocal", "\\Bios");
                 // The AD copy must agree with the timestamps saved locally after each AD write. A
                 // stale or mismatched AD record stops validation, so decisions are never made on
                 // old data.
-                if (!_activeDirectoryUtils.IsADInformationValid(regKey, biosSettings.LastResultTimeStamp))
+                if (!_activeDirectoryUtils.IsADInformationValid(localTimestamp, biosSettings.LastResultTimeStamp))
                 {
                     _logging.Error("The BIOS Password AD information is out of date or invalid.");
-                    _logging.Info("Local: " + regKey);
+                    _logging.Info("Local: " + localTimestamp);
                     _logging.Info($"AD: {biosSettings.LastResultTimeStamp}");
 
                     return result;
                 }
 
-                regKey = (string)RegKeys.GetBoardgentRegistrySetting("OrderLastResultTimeStampLocal", "\\Bios");
-                if (!_activeDirectoryUtils.IsADInformationValid(regKey, biosSettings.BootOrderLastResultTimeStamp))
+                localTimestamp = (string)RegKeys.GetBoardgentRegistrySetting("OrderLastResultTimeStampLocal", "\\Bios");
+                if (!_activeDirectoryUtils.IsADInformationValid(localTimestamp, biosSettings.BootOrderLastResultTimeStamp))
                 {
                     _logging.Error("The Boot order AD information is out of date or invalid.");
-                    _logging.Info("Local: " + regKey);
+                    _logging.Info("Local: " + localTimestamp);
                     _logging.Info($"AD: {biosSettings.BootOrderLastResultTimeStamp}");
 
                     return result;
@@ -635,7 +635,7 @@ namespace Tulpep.Boardgent.Utils
                 // start, the stored result is reused. An empty stored result means valid.
                 if (!String.IsNullOrEmpty(lastValidationTimestampStr) && DateTimeHelper.CompareRegistryDateAndDateTime(lastValidationTimestampStr, systemStart.Item2) >= 0)
                 {
-                    var result_validated = (string)RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", "\\Bios");
+                    var lastValidationResult = (string)RegKeys.GetBoardgentRegistrySetting("LastValidationResultLocal", "\\Bios");
                     var passwordValid = false;
 
                     if (biosSettings.RestartRequired)
@@ -646,7 +646,7 @@ namespace Tulpep.Boardgent.Utils
                     {
                         // An empty LastValidationResultLocal is written only on success, so it
                         // means the last check passed.
-                        passwordValid = string.IsNullOrEmpty(result_validated);
+                        passwordValid = string.IsNullOrEmpty(lastValidationResult);
                         _logging.Info($"It is necessary to restart to validate the password again");
                         _logging.Info($"Result of the last password validation: {(passwordValid ? "Valid" : "Invalid")} password");
                     }
@@ -874,11 +874,11 @@ namespace Tulpep.Boardgent.Utils
                 if (biosSettings == null)
                     biosSettings = new ComputerBiosSettings();
 
-                var regKey = (string)RegKeys.GetBoardgentRegistrySetting("PasswordLastResultTimeStampLocal", "\\Bios");
-                if (!_activeDirectoryUtils.IsADInformationValid(regKey, biosSettings.LastResultTimeStamp))
+                var localTimestamp = (string)RegKeys.GetBoardgentRegistrySetting("PasswordLastResultTimeStampLocal", "\\Bios");
+                if (!_activeDirectoryUtils.IsADInformationValid(localTimestamp, biosSettings.LastResultTimeStamp))
                 {
                     _logging.Error("The AD information is out of date or invalid.");
-                    _logging.Info("Local: " + regKey);
+                    _logging.Info("Local: " + localTimestamp);
                     _logging.Info($"AD: {biosSettings.LastResultTimeStamp}");
                     return;
                 }
@@ -925,7 +925,7 @@ namespace Tulpep.Boardgent.Utils
                 computer.Settings = JsonConvert.SerializeObject(biosSettings);
 
                 var retrySaving = 0;
-                bool savedStart = false;
+                bool savedNewPassword = false;
                 while (retrySaving < Constants.RetiresToReportAD)
                 {
                     try
@@ -935,7 +935,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             computer = savedComputer;
                             _logging.Info($"BIOS result saved in AD:\n{computer}");
-                            savedStart = true;
+                            savedNewPassword = true;
                             break;
                         }
                     }
@@ -950,7 +950,7 @@ namespace Tulpep.Boardgent.Utils
 
                 // If AD could not be updated, the BIOS is not touched, so AD and BIOS never
                 // diverge through this path.
-                if (!savedStart)
+                if (!savedNewPassword)
                     return;
 
                 // The local timestamp matches the AD LastResultTimeStamp written above, which
@@ -971,13 +971,13 @@ namespace Tulpep.Boardgent.Utils
                     if (biosChanged.Item1)
                     {
                         biosSettings.LastPassword = oldPassword;
-                        var settings2 = JsonConvert.SerializeObject(biosSettings);
+                        var backupSettings = JsonConvert.SerializeObject(biosSettings);
                         var retryBackup = 0;
                         while (retryBackup < Constants.RetiresToReportAD)
                         {
                             try
                             {
-                                var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, settings2);
+                                var savedComputer = _activeDirectoryUtils.SetSettings(computer.ComputerName, backupSettings);
                                 if (savedComputer != null)
                                 {
                                     computer = savedComputer;
@@ -1100,11 +1100,11 @@ namespace Tulpep.Boardgent.Utils
                 if (biosSettings == null)
                     biosSettings = new ComputerBiosSettings();
 
-                var regKey = (string)RegKeys.GetBoardgentRegistrySetting("OrderLastResultTimeStampLocal", "\\Bios");
-                if (!_activeDirectoryUtils.IsADInformationValid(regKey, biosSettings.BootOrderLastResultTimeStamp))
+                var localTimestamp = (string)RegKeys.GetBoardgentRegistrySetting("OrderLastResultTimeStampLocal", "\\Bios");
+                if (!_activeDirectoryUtils.IsADInformationValid(localTimestamp, biosSettings.BootOrderLastResultTimeStamp))
                 {
                     _logging.Error("The AD information is out of date or invalid.");
-                    _logging.Info("Local: " + regKey);
+                    _logging.Info("Local: " + localTimestamp);
                     _logging.Info($"AD: {biosSettings.BootOrderLastResultTimeStamp}");
                     return;
                 }
@@ -1167,14 +1167,14 @@ namespace Tulpep.Boardgent.Utils
                             var device = biosBootOrder.Skip(start).FirstOrDefault(x => x.StartsWith(bootOrderReg[i]));
                             if (!string.IsNullOrWhiteSpace(device))
                             {
-                                var size = biosBootOrder.IndexOf(device, start);
+                                var position = biosBootOrder.IndexOf(device, start);
 
                                 // Swap rather than insert: the matched device moves to slot start
                                 // and whatever held slot start moves to the matched device's old
                                 // slot, so the list length never changes. Example: BIOS [A,B,C,D]
                                 // with registry [C,A] gives [C,B,A,D] after C, then [C,A,B,D]
                                 // after A, with start ending at 2.
-                                biosBootOrders[index][size] = biosBootOrders[index][start];
+                                biosBootOrders[index][position] = biosBootOrders[index][start];
                                 biosBootOrders[index][start] = device;
 
                                 start++;
@@ -1219,7 +1219,7 @@ namespace Tulpep.Boardgent.Utils
                 var primaryOrderChanged = false;
                 var secondaryOrderChanged = false;
                 var tertiaryOrderChanged = false;
-                var contineTrying = true;
+                var continueTrying = true;
 
                 if (biosBootOrders[0] != null && biosBootOrders[0].Any())
                 {
@@ -1260,10 +1260,10 @@ namespace Tulpep.Boardgent.Utils
                 if (Vendor.ToUpper() == "LENOVO" && !primaryOrderChanged)
                 {
                     _logging.Info("Skip change of boot order 1 and 2");
-                    contineTrying = false;
+                    continueTrying = false;
                 }
 
-                if (contineTrying && biosBootOrders[1] != null && biosBootOrders[1].Any())
+                if (continueTrying && biosBootOrders[1] != null && biosBootOrders[1].Any())
                 {
                     _logging.Info("New boot order 1: " + string.Join(";", biosBootOrders[1]));
                     try
@@ -1295,7 +1295,7 @@ namespace Tulpep.Boardgent.Utils
                     }
                 }
 
-                if (contineTrying && biosBootOrders[2] != null && biosBootOrders[2].Any())
+                if (continueTrying && biosBootOrders[2] != null && biosBootOrders[2].Any())
                 {
                     _logging.Info("New boot order 2: " + string.Join(";", biosBootOrders[2]));
                     try
@@ -1597,24 +1597,24 @@ namespace Tulpep.Boardgent.Utils
                                     throw new Exception("Invalid vendor");
                             }
 
-                            var sendEmails = manObj.InvokeMethod(BiosPasswordMethod, settingsSetterMet, null);
+                            var response = manObj.InvokeMethod(BiosPasswordMethod, settingsSetterMet, null);
                             manObj.Dispose();
 
-                            var errorType = sendEmails[BiosOperationReturnParameter]?.ToString();
-                            // errorType may be null if the return parameter is missing, and the
+                            var biosResponse = response[BiosOperationReturnParameter]?.ToString();
+                            // biosResponse may be null if the return parameter is missing, and the
                             // ToLower call then throws into the catch below, giving "Unexpected
                             // error".
-                            if (!BiosSuccessStatus.Any(x => x.Equals(errorType.ToLower())))
-                                return new Tuple<bool, string>(false, errorType);
+                            if (!BiosSuccessStatus.Any(x => x.Equals(biosResponse.ToLower())))
+                                return new Tuple<bool, string>(false, biosResponse);
 
 
                             // Only Dell has a second result array to check; every other vendor
                             // succeeds on the method's return value alone.
                             if (Vendor.ToUpper() != "DELL INC.")
-                                return new Tuple<bool, string>(true, errorType);
+                                return new Tuple<bool, string>(true, biosResponse);
 
 
-                            var parameters = (UInt32[])sendEmails[BiosReturnParameter];
+                            var parameters = (UInt32[])response[BiosReturnParameter];
                             var changeResult = parameters?.FirstOrDefault().ToString();
 
                             if (BiosSuccessStatus.Any(x => x.Equals(changeResult)))
@@ -1715,8 +1715,8 @@ namespace Tulpep.Boardgent.Utils
                                     // the order of value, and that order is what the BIOS
                                     // receives.
                                     var index = item.Split(BiosBootSeparatorAlt).Last();
-                                    var test2 = source.Keys.Cast<Object>().ToList();
-                                    fullValue.Add(test2.FirstOrDefault(x => x.ToString().EndsWith(index + "\"")));
+                                    var componentPaths = source.Keys.Cast<Object>().ToList();
+                                    fullValue.Add(componentPaths.FirstOrDefault(x => x.ToString().EndsWith(index + "\"")));
                                 }
 
                                 settingsSetterMet[BiosBootParameter] = fullValue.ToArray();
@@ -1840,7 +1840,7 @@ namespace Tulpep.Boardgent.Utils
             return result;
         }
 
-        private List<string> ListClases(string name)
+        private List<string> ListClasses(string name)
         {
             var names = new List<string>();
 
@@ -1881,12 +1881,12 @@ namespace Tulpep.Boardgent.Utils
                             switch (currentVendor)
                             {
                                 case "DELL INC.":
-                                    var str = manObj[BiosValueSettingProp]?.ToString();
+                                    var settingValue = manObj[BiosValueSettingProp]?.ToString();
 
-                                    if (string.IsNullOrWhiteSpace(str))
+                                    if (string.IsNullOrWhiteSpace(settingValue))
                                         break;
 
-                                    var parts = str.Split(BiosBootSeparator);
+                                    var parts = settingValue.Split(BiosBootSeparator);
 
                                     // Dell values are read as colon-separated parts whose last
                                     // part ends in the legacy index and whose second-to-last part
@@ -1894,9 +1894,9 @@ namespace Tulpep.Boardgent.Utils
                                     // throws on a non-numeric tail; the "?? -1" never applies
                                     // because Split and Last do not return null.
                                     var legacyBootOrder = int.Parse(parts.Last().Split(BiosBootSeparatorAlt).Last() ?? "-1");
-                                    var type1BootOrder = int.Parse(parts[parts.Length - 2].Split(BiosBootSeparatorAlt).Last() ?? "-1");
+                                    var bootListType = int.Parse(parts[parts.Length - 2].Split(BiosBootSeparatorAlt).Last() ?? "-1");
 
-                                    if (!str.Contains("UEFI"))
+                                    if (!settingValue.Contains("UEFI"))
                                     {
                                         result[0].Add(currentSetting + BiosBootSeparatorAlt + legacyBootOrder);
                                     }
@@ -1905,10 +1905,10 @@ namespace Tulpep.Boardgent.Utils
                                         // UEFI entries are kept only for list types 1 and 2. Type
                                         // 0 holds non-UEFI entries only, which matches the "UEFI"
                                         // filter in GetBootOrdersDell.
-                                        if (legacyBootOrder < 0 || type1BootOrder < 1 || type1BootOrder >= 3)
+                                        if (legacyBootOrder < 0 || bootListType < 1 || bootListType >= 3)
                                             break;
 
-                                        result[type1BootOrder].Add(currentSetting + BiosBootSeparatorAlt + legacyBootOrder);
+                                        result[bootListType].Add(currentSetting + BiosBootSeparatorAlt + legacyBootOrder);
                                     }
                                     break;
                                 case "LENOVO":
@@ -1993,14 +1993,14 @@ namespace Tulpep.Boardgent.Utils
                     for (var i = 0; i < source.Count; i++)
                     {
                         var id = source.Keys.Cast<Object>().ToList()[i].ToString();
-                        var index2 = id.Split(BiosBootSeparator).LastOrDefault();
+                        var componentIndex = id.Split(BiosBootSeparator).LastOrDefault();
 
                         var order = source.Values.Cast<Int32>().ToList()[i];
 
                         // Looks up the entry whose trailing index is contained in the component
                         // path's last segment. If nothing matches, namePart is null and the next
                         // line throws.
-                        var namePart = values.FirstOrDefault(x => index2.Contains(x.Split(BiosBootSeparatorAlt).LastOrDefault()));
+                        var namePart = values.FirstOrDefault(x => componentIndex.Contains(x.Split(BiosBootSeparatorAlt).LastOrDefault()));
 
                         result[index].Add(namePart.Split(BiosBootSeparatorAlt).FirstOrDefault() + BiosBootSeparatorAlt + order + BiosBootSeparatorAlt + namePart.Split(BiosBootSeparatorAlt).LastOrDefault());
                     }
@@ -2170,17 +2170,17 @@ namespace Tulpep.Boardgent.Utils
             results += string.Format("Password age days Regkey : {0} {1}", days, Environment.NewLine);
 
             var pwdEnabled = passwordAdminEnabled.GetValueOrDefault() != 0;
-            var complexityvalue = complexity ?? Constants.PasswordComplexityDefaultValue;
-            var lengthvalue = length ?? Constants.PasswordLengthDefaultValue;
-            var days1 = days ?? Constants.PasswordAgeDaysDefaultValue;
-            var fbi = passwordFeatureEnabled.GetValueOrDefault() != 0;
+            var complexityValue = complexity ?? Constants.PasswordComplexityDefaultValue;
+            var lengthValue = length ?? Constants.PasswordLengthDefaultValue;
+            var daysValue = days ?? Constants.PasswordAgeDaysDefaultValue;
+            var bootEnabled = passwordFeatureEnabled.GetValueOrDefault() != 0;
 
             results += "-------------------------- " + Environment.NewLine;
             results += string.Format("Manage password bios enable : {0} {1}", pwdEnabled, Environment.NewLine);
-            results += string.Format("Manage Boot enable : {0} {1}", fbi, Environment.NewLine);
-            results += string.Format("Password complexity : {0} {1}", complexityvalue, Environment.NewLine);
-            results += string.Format("Password Length : {0} {1}", lengthvalue, Environment.NewLine);
-            results += string.Format("Password age days : {0} {1}", days1, Environment.NewLine);
+            results += string.Format("Manage Boot enable : {0} {1}", bootEnabled, Environment.NewLine);
+            results += string.Format("Password complexity : {0} {1}", complexityValue, Environment.NewLine);
+            results += string.Format("Password Length : {0} {1}", lengthValue, Environment.NewLine);
+            results += string.Format("Password age days : {0} {1}", daysValue, Environment.NewLine);
             results += "-------------------------- " + Environment.NewLine;
             results += "Computer Info " + Environment.NewLine;
             results += "Computer-ComputerName : " + computer.ComputerName + " " + Environment.NewLine;
@@ -2201,16 +2201,16 @@ namespace Tulpep.Boardgent.Utils
             results += "-------------------------- Report Password " + Environment.NewLine;
 
             // Writes the computer's current password and expiry to AD as part of the diagnostic.
-            var result1 = _activeDirectoryUtils.SetPassword(computer);
+            var passwordResult = _activeDirectoryUtils.SetPassword(computer);
 
-            if (result1 != null)
+            if (passwordResult != null)
             {
 
                 results += "Computer Info " + Environment.NewLine;
-                results += "Computer-ComputerName : " + result1.ComputerName + " " + Environment.NewLine;
-                results += "Computer-Password : " + (string.IsNullOrWhiteSpace(result1.Password) ? "Is null" : "Has value") + " " + Environment.NewLine;
-                results += "Computer-PasswordExpires : " + result1.PasswordExpires + " " + Environment.NewLine;
-                results += "Computer-Settings : " + result1.Settings + " " + Environment.NewLine;
+                results += "Computer-ComputerName : " + passwordResult.ComputerName + " " + Environment.NewLine;
+                results += "Computer-Password : " + (string.IsNullOrWhiteSpace(passwordResult.Password) ? "Is null" : "Has value") + " " + Environment.NewLine;
+                results += "Computer-PasswordExpires : " + passwordResult.PasswordExpires + " " + Environment.NewLine;
+                results += "Computer-Settings : " + passwordResult.Settings + " " + Environment.NewLine;
 
             }
             else
@@ -2222,16 +2222,16 @@ namespace Tulpep.Boardgent.Utils
             results += "-------------------------- Report settings " + Environment.NewLine;
 
             // Writes the computer's own settings back to AD as part of the diagnostic.
-            var result = _activeDirectoryUtils.SetSettings(computer.ComputerName, computer.Settings);
+            var settingsResult = _activeDirectoryUtils.SetSettings(computer.ComputerName, computer.Settings);
 
-            if (result != null)
+            if (settingsResult != null)
             {
 
                 results += "Computer Info " + Environment.NewLine;
-                results += "Computer-ComputerName : " + result.ComputerName + " " + Environment.NewLine;
-                results += "Computer-Password : " + (string.IsNullOrWhiteSpace(result.Password) ? "Is null" : "Has value") + " " + Environment.NewLine;
-                results += "Computer-PasswordExpires : " + result.PasswordExpires + " " + Environment.NewLine;
-                results += "Computer-Settings : " + result.Settings + " " + Environment.NewLine;
+                results += "Computer-ComputerName : " + settingsResult.ComputerName + " " + Environment.NewLine;
+                results += "Computer-Password : " + (string.IsNullOrWhiteSpace(settingsResult.Password) ? "Is null" : "Has value") + " " + Environment.NewLine;
+                results += "Computer-PasswordExpires : " + settingsResult.PasswordExpires + " " + Environment.NewLine;
+                results += "Computer-Settings : " + settingsResult.Settings + " " + Environment.NewLine;
 
             }
             else

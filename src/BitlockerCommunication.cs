@@ -34,13 +34,13 @@ namespace Tulpep.Boardgent.Utils
             // A missing or zero setting leaves encryption off. The method then returns an empty
             // list without touching any volume.
             var bitlockerEnabled = ((int?)RegKeys.GetBoardgentRegistrySetting("BitlockerEnabled", "")).GetValueOrDefault() != 0;
-            List <Volume> volumens = new List<Volume>();
-            var volumensInfo = ListVolumens();
+            List <Volume> volumes = new List<Volume>();
+            var volumesInfo = ListVolumens();
             if (bitlockerEnabled)
             {
                 // Only fixed drives are processed. Removable and network volumes returned by
                 // ListVolumens are skipped.
-                foreach(var volume in volumensInfo.Where(x => x.Value == System.IO.DriveType.Fixed))
+                foreach(var volume in volumesInfo.Where(x => x.Value == System.IO.DriveType.Fixed))
                 {
                     var status = GetConversionStatusVolume(volume.Key);
                     // Volumes that are decrypted, or are heading back to or paused in decryption,
@@ -51,7 +51,7 @@ namespace Tulpep.Boardgent.Utils
                     if (status == ConversionStatus.FullyDecrypted || status == ConversionStatus.DecryptionInProgress || status == ConversionStatus.DecryptionPaused)
                     {
                         var encrypt = Encrypt(volume.Key);
-                        volumens.Add(new Volume(volume.Key, encrypt.Item1, encrypt.Item2, encrypt.Item3));
+                        volumes.Add(new Volume(volume.Key, encrypt.Item1, encrypt.Item2, encrypt.Item3));
                         escrowKeys = true;
                     }
                     else if (status == ConversionStatus.FullyEncrypted || status == ConversionStatus.EncryptionPaused || status == ConversionStatus.EncryptionInProgress)
@@ -66,13 +66,13 @@ namespace Tulpep.Boardgent.Utils
                             // A numerical password that this call adds is escrowed like a new
                             // encryption; one the volume already had is not written again.
                             var hadNumericalPassword = GetKeyProtectors(volume.Key).ContainsValue(KeyProtectors.NumericalPassword);
-                            var status2 = AddNumericalAndExternal(volume.Key);
-                            volumens.Add(new Volume(volume.Key, status2.Item1, status2.Item2, null));
-                            escrowKeys = !hadNumericalPassword && !string.IsNullOrEmpty(status2.Item1);
+                            var keys = AddNumericalAndExternal(volume.Key);
+                            volumes.Add(new Volume(volume.Key, keys.Item1, keys.Item2, null));
+                            escrowKeys = !hadNumericalPassword && !string.IsNullOrEmpty(keys.Item1);
                         }
                         else if (lockStatus == LockStatus.Locked)
                         {
-                            volumens.Add(new Volume(volume.Key, String.Empty, String.Empty, null));
+                            volumes.Add(new Volume(volume.Key, String.Empty, String.Empty, null));
                             _logging.Error("Error " + volume.Key + " is locked");                                                       
                         }
                     }
@@ -83,12 +83,12 @@ namespace Tulpep.Boardgent.Utils
                         // directory write carries all volumes encrypted so far, not only this one.
                         // Example for C and D: "C.id1,D.id2". Items come from the encrypted list,
                         // so DriveId is the protector ID with braces stripped.
-                        computer.BitlockerGuid = String.Join(",", volumens.Select(x => x.DriveLetter + "." + x.DriveId));
+                        computer.BitlockerGuid = String.Join(",", volumes.Select(x => x.DriveLetter + "." + x.DriveId));
                         // Each entry is letter, numerical password and generated passphrase joined
                         // by dots, e.g. "C.pwd.pass". Volumes added by the unlocked-volume branch
                         // have a null passphrase, which String.Join renders as nothing after the
                         // last dot.
-                        computer.BitlockerPassword = String.Join(",", volumens.Select(x => x.DriveLetter + "." + x.Key + "." + x.PwdFixedBitlocker));                       
+                        computer.BitlockerPassword = String.Join(",", volumes.Select(x => x.DriveLetter + "." + x.Key + "." + x.PwdFixedBitlocker));                       
 
                         // At most five attempts with a 15 second wait after each failure, so a
                         // directory outage delays this loop by up to 75 seconds per volume. A null
@@ -122,13 +122,13 @@ namespace Tulpep.Boardgent.Utils
                     }
                 }
 
-                foreach (var item in volumens)
+                foreach (var item in volumes)
                 {
                     _logging.Debug("Drive Letter: $" + item.DriveLetter + ". Drive Id: $" + item.DriveId);
                 }
             }
 
-            return volumens;
+            return volumes;
         }
 
         /// <summary>
@@ -138,7 +138,7 @@ namespace Tulpep.Boardgent.Utils
         /// </summary>
         public List<KeyValuePair<string, DriveType>> ListVolumens()
         {
-            Dictionary <string, DriveType> volumens = new Dictionary<string, DriveType>();
+            Dictionary <string, DriveType> volumes = new Dictionary<string, DriveType>();
             var mgmtScope = new ManagementScope(@"\\.\root\CIMV2");
             var mgmtQuery = new SelectQuery("SELECT * FROM Win32_Volume");
             using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope, mgmtQuery))
@@ -153,14 +153,14 @@ namespace Tulpep.Boardgent.Utils
                         // the values reported by Win32_Volume.
                         var driveType = int.Parse(mgmtObject["DriveType"]?.ToString());                        
 
-                        volumens.Add(driveLetter, (DriveType)driveType);
+                        volumes.Add(driveLetter, (DriveType)driveType);
                     }
 
                     mgmtObject.Dispose();
                 }
             }
 
-            return volumens.OrderBy(x => x.Key).ToList();
+            return volumes.OrderBy(x => x.Key).ToList();
         }
 
         /// <summary>
@@ -215,9 +215,9 @@ namespace Tulpep.Boardgent.Utils
         {
             string ret = String.Empty;
             
-            var mgmtScope2 = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
+            var mgmtScope = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
             var mgmtQuery = new SelectQuery("SELECT * FROM Win32_EncryptableVolume");
-            using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope2, mgmtQuery))
+            using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope, mgmtQuery))
             using (var mgmtObjectCollection = mgmtSearcher.Get())
             {
                 foreach (ManagementObject mgmtObject in mgmtObjectCollection)
@@ -547,27 +547,27 @@ namespace Tulpep.Boardgent.Utils
                                             outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
                                             // The passphrase protector ID is overwritten below.
                                             // Only the numerical password ID is returned.
-                                            var id2 = outParam["VolumeKeyProtectorID"].ToString();
+                                            var id = outParam["VolumeKeyProtectorID"].ToString();
 
                                             if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                             {
                                                 inParam = mgmtObject.GetMethodParameters("ProtectKeyWithExternalKey");
                                                 outParam = mgmtObject.InvokeMethod("ProtectKeyWithExternalKey", inParam, null);
                                                 outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                                                id2 = outParam["VolumeKeyProtectorID"].ToString();
+                                                id = outParam["VolumeKeyProtectorID"].ToString();
 
                                                 // Results of the external-key and auto-unlock calls
                                                 // are not checked. Only the numerical password step
                                                 // decides whether encryption starts.
                                                 inParam = mgmtObject.GetMethodParameters("EnableAutoUnlock");
-                                                inParam["VolumeKeyProtectorID"] = id2;
+                                                inParam["VolumeKeyProtectorID"] = id;
                                                 outParam = mgmtObject.InvokeMethod("EnableAutoUnlock", inParam, null);
                                                 outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
 
                                                 inParam = mgmtObject.GetMethodParameters("ProtectKeyWithNumericalPassword");
                                                 outParam = mgmtObject.InvokeMethod("ProtectKeyWithNumericalPassword", inParam, null);
                                                 outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                                                id2 = outParam["VolumeKeyProtectorID"].ToString();
+                                                id = outParam["VolumeKeyProtectorID"].ToString();
 
                                                 if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                                 {
@@ -581,13 +581,13 @@ namespace Tulpep.Boardgent.Utils
                                                         // starts, so the returned value belongs to the
                                                         // protector the volume is now encrypting under.
                                                         inParam = mgmtObject.GetMethodParameters("GetKeyProtectorNumericalPassword");
-                                                        inParam["VolumeKeyProtectorID"] = id2;
+                                                        inParam["VolumeKeyProtectorID"] = id;
                                                         outParam = mgmtObject.InvokeMethod("GetKeyProtectorNumericalPassword", inParam, null);
                                                         outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
 
                                                         if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                                         {
-                                                            ret = new Tuple<string, string, string>(outParam["NumericalPassword"].ToString(), id2.Replace("{", "").Replace("}", ""), pwdFixedBitlocker);
+                                                            ret = new Tuple<string, string, string>(outParam["NumericalPassword"].ToString(), id.Replace("{", "").Replace("}", ""), pwdFixedBitlocker);
                                                         }
                                                     }
                                                     else
@@ -619,12 +619,12 @@ namespace Tulpep.Boardgent.Utils
                                         inParam = mgmtObject.GetMethodParameters("ProtectKeyWithTPM");
                                         outParam = mgmtObject.InvokeMethod("ProtectKeyWithTPM", inParam, null);
                                         outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                                        var id2 = outParam["VolumeKeyProtectorID"].ToString();
+                                        var id = outParam["VolumeKeyProtectorID"].ToString();
 
                                         inParam = mgmtObject.GetMethodParameters("ProtectKeyWithNumericalPassword");
                                         outParam = mgmtObject.InvokeMethod("ProtectKeyWithNumericalPassword", inParam, null);
                                         outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                                        id2 = outParam["VolumeKeyProtectorID"].ToString();
+                                        id = outParam["VolumeKeyProtectorID"].ToString();
 
                                         if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                         {
@@ -645,13 +645,13 @@ namespace Tulpep.Boardgent.Utils
                                             if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                             {
                                                 inParam = mgmtObject.GetMethodParameters("GetKeyProtectorNumericalPassword");
-                                                inParam["VolumeKeyProtectorID"] = id2;
+                                                inParam["VolumeKeyProtectorID"] = id;
                                                 outParam = mgmtObject.InvokeMethod("GetKeyProtectorNumericalPassword", inParam, null);
                                                 outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
 
                                                 if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                                 {
-                                                    ret = new Tuple<string, string, string>(outParam["NumericalPassword"].ToString(), id2.Replace("{", "").Replace("}", ""), null);
+                                                    ret = new Tuple<string, string, string>(outParam["NumericalPassword"].ToString(), id.Replace("{", "").Replace("}", ""), null);
                                                 }
                                                 else
                                                 {
@@ -939,17 +939,17 @@ namespace Tulpep.Boardgent.Utils
         public string GetMACAddressNet()
         {
             System.Net.NetworkInformation.NetworkInterface[] nics = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
-            string val = string.Empty;
+            string macAddress = string.Empty;
 
             foreach (System.Net.NetworkInformation.NetworkInterface adapter in nics)
             {
-                if (val == string.Empty)// only return MAC Address from first card  
+                if (macAddress == string.Empty)// only return MAC Address from first card  
                 {
-                    val = adapter.GetPhysicalAddress().ToString();
+                    macAddress = adapter.GetPhysicalAddress().ToString();
                 }
             }
 
-            return val;
+            return macAddress;
         }
 
         public string GetHostname()

@@ -47,9 +47,9 @@ namespace Tulpep.Boardgent.Utils
 
             // A missing AdmUserPwdEnabled value counts as 0, so rotation is off unless policy
             // turns it on.
-            var usePasshwordAdministration = Convert.ToBoolean((int?)RegKeys.GetBoardgentRegistrySetting("AdmUserPwdEnabled") ?? Constants.EnableLocalAdminDefaultValue);
-            _logging.Info("Local Password Administration enabled: " + usePasshwordAdministration);
-            if (!usePasshwordAdministration)
+            var usePasswordAdministration = Convert.ToBoolean((int?)RegKeys.GetBoardgentRegistrySetting("AdmUserPwdEnabled") ?? Constants.EnableLocalAdminDefaultValue);
+            _logging.Info("Local Password Administration enabled: " + usePasswordAdministration);
+            if (!usePasswordAdministration)
                 return;
 
             // Null or empty computer settings give default settings, so timestamps start at
@@ -277,24 +277,24 @@ namespace Tulpep.Boardgent.Utils
             var sb = new StringBuilder();
             uint length = (uint)sb.Capacity;
             var domainSb = new StringBuilder();
-            uint sbLength = (uint)domainSb.Capacity;
+            uint domainLength = (uint)domainSb.Capacity;
             var domainSid = new SecurityIdentifier(GetComputerSid().Value + "-500");
             var baSid = new byte[domainSid.BinaryLength];
             domainSid.GetBinaryForm(baSid, 0);
             var error = 0;
             Enums.SID_NAME_USE sidUse;
-            if (!LookupAccountSid(null, baSid, sb, ref length, domainSb, ref sbLength, out sidUse))
+            if (!LookupAccountSid(null, baSid, sb, ref length, domainSb, ref domainLength, out sidUse))
             {
                 error = Marshal.GetLastWin32Error();
-                // 122 is ERROR_INSUFFICIENT_BUFFER. The failed call set length and sbLength to the
+                // 122 is ERROR_INSUFFICIENT_BUFFER. The failed call set length and domainLength to the
                 // sizes needed, so grow the buffers and retry once.
                 if (error == 122)
                 {
                     sb.EnsureCapacity((int)length);
-                    domainSb.EnsureCapacity((int)sbLength);
+                    domainSb.EnsureCapacity((int)domainLength);
 
                     error = 0;
-                    if (!LookupAccountSid(null, baSid, sb, ref length, domainSb, ref sbLength, out sidUse))
+                    if (!LookupAccountSid(null, baSid, sb, ref length, domainSb, ref domainLength, out sidUse))
                     {
                         error = Marshal.GetLastWin32Error();
                     }

@@ -15,19 +15,19 @@ namespace Tulpep.Boardgent.Utils.Helpers
         {
             var result = string.Empty;
             ManagementScope scope = new ManagementScope(@"\\.\root\RSOP\computer");
-            SelectQuery query1 = new SelectQuery("SELECT * FROM RSOP_RegistryPolicySetting");
-            using (ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query1))
+            SelectQuery query = new SelectQuery("SELECT * FROM RSOP_RegistryPolicySetting");
+            using (ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query))
             {
                 using (ManagementObjectCollection results = search.Get())
                 {
-                    foreach (ManagementObject result1 in results)
+                    foreach (ManagementObject setting in results)
                     {
-                        if (result1["Name"]?.ToString().Equals(GpoName) == true)
+                        if (setting["Name"]?.ToString().Equals(GpoName) == true)
                         {
-                            result = RegToString(int.Parse(result1["ValueType"].ToString()), (byte[])result1["Value"]);
+                            result = RegToString(int.Parse(setting["ValueType"].ToString()), (byte[])setting["Value"]);
                             break;
                         }
-                        result1.Dispose();
+                        setting.Dispose();
                     }
                 }
             }
@@ -41,19 +41,19 @@ namespace Tulpep.Boardgent.Utils.Helpers
         {
             var result = new List<string>();
             ManagementScope scope = new ManagementScope(@"\\.\root\RSOP\computer");
-            SelectQuery query1 = new SelectQuery("SELECT * FROM RSOP_RegistryPolicySetting");
-            using (ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query1))
+            SelectQuery query = new SelectQuery("SELECT * FROM RSOP_RegistryPolicySetting");
+            using (ManagementObjectSearcher search = new ManagementObjectSearcher(scope, query))
             {
                 using (ManagementObjectCollection results = search.Get())
                 {
-                    foreach (ManagementObject result1 in results)
+                    foreach (ManagementObject setting in results)
                     {
-                        var name = result1["Name"]?.ToString();
+                        var name = setting["Name"]?.ToString();
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             result.Add($"GPO: {name}");
                         }
-                        result1.Dispose();
+                        setting.Dispose();
                     }
                 }
             }
