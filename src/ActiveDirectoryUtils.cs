@@ -7,7 +7,6 @@ using System.Security.Principal;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
 using System.DirectoryServices.Protocols;
-using Tulpep.Boardgent.Utils;
 using Newtonsoft.Json;
 namespace Tulpep.Boardgent.Utils
 {
@@ -419,17 +418,10 @@ namespace Tulpep.Boardgent.Utils
                         mayContainModification.Add(AttributeBiosPwd);
                     }
                     modifyComputerClass.Modifications.Add(mayContainModification);
-                    try
-                    {
-                        // This modify has no EntryAlreadyExists tolerance, unlike
-                        // ProcessRecordAddSettings, so an attribute created earlier but not yet
-                        // attached still makes the request fail if the other one is attached.
-                        conn.SendRequest(modifyComputerClass);
-                    }
-                    catch (DirectoryOperationException)
-                    {
-                        throw;
-                    }
+                    // This modify has no EntryAlreadyExists tolerance, unlike
+                    // ProcessRecordAddSettings, so an attribute created earlier but not yet
+                    // attached still makes the request fail if the other one is attached.
+                    conn.SendRequest(modifyComputerClass);
                     ReloadSchema(conn);
                 }
             }
@@ -516,14 +508,7 @@ namespace Tulpep.Boardgent.Utils
                         mayContainModification.Add(AttributeWindowsExp);
                     }
                     modifyComputerClass.Modifications.Add(mayContainModification);
-                    try
-                    {
-                        conn.SendRequest(modifyComputerClass);
-                    }
-                    catch (DirectoryOperationException)
-                    {
-                        throw;
-                    }
+                    conn.SendRequest(modifyComputerClass);
                     ReloadSchema(conn);
                 }
             }
@@ -555,7 +540,7 @@ namespace Tulpep.Boardgent.Utils
                                 // Attributes are matched by common name, so the names in the
                                 // static fields must equal the cn used when the schema entries
                                 // were created.
-                                var aclProperties = computerClass.GetAllProperties().Cast<ActiveDirectorySchemaProperty>().OrderBy(x => x.Name).Select(x => x).ToList();
+                                var aclProperties = computerClass.GetAllProperties().Cast<ActiveDirectorySchemaProperty>().OrderBy(x => x.Name).ToList();
                                 aclid_AttBiosExp = aclProperties.FirstOrDefault(x => x.CommonName.Equals(AttributeBiosExp))?.SchemaGuid;
                                 aclid_AttBiosPwd = aclProperties.FirstOrDefault(x => x.CommonName.Equals(AttributeBiosPwd))?.SchemaGuid;
                                 aclid_AttSettings = aclProperties.FirstOrDefault(x => x.CommonName.Equals(AttributeSettings))?.SchemaGuid;
@@ -595,9 +580,6 @@ namespace Tulpep.Boardgent.Utils
                             }
                             unit.CommitChanges();
                         }
-                        // The using block also disposes unit; the explicit call runs first and the
-                        // second dispose is a no-op.
-                        unit.Dispose();
                         return;
                     }
                     // Reached when no organizational unit matches OUName.
@@ -675,9 +657,7 @@ namespace Tulpep.Boardgent.Utils
                             break;
                         }
                 }
-                var searcher = new DirectorySearcher(myADSearchRoot, filter)
-                {
-                };
+                var searcher = new DirectorySearcher(myADSearchRoot, filter);
                 // Only these properties are loaded, so callers reading other attributes from the
                 // result get empty collections.
                 searcher.PropertiesToLoad.Add(Constants.CommonNameName);
@@ -690,13 +670,12 @@ namespace Tulpep.Boardgent.Utils
                 searcher.PropertiesToLoad.Add(Constants.RecoveryPassword);
                 // Tombstone must be set for deleted objects to appear in the results at all.
                 if (deletedObjs)
-                    if (searcher != null)
-                        searcher.Tombstone = true;
+                    searcher.Tombstone = true;
                 // FindOne returns null when nothing matches, which every caller treats as
                 // "computer not found".
                 using (myADSearchRoot)
                 using (searcher)
-                    return searcher?.FindOne();
+                    return searcher.FindOne();
             }
             return null;
         }

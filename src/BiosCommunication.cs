@@ -772,8 +772,7 @@ namespace Tulpep.Boardgent.Utils
 
                     // Stored as "Protected:result", with True on success or the BIOS response on
                     // failure; the password itself is never stored.
-                    var passwordValidationStr = $"Protected:{true}";
-                    biosSettings.PasswordValidation = passwordValidationStr;
+                    biosSettings.PasswordValidation = $"Protected:{true}";
 
                     RegKeys.SetBoardgentRegistrySetting("LastValidationResultLocal", "", "\\Bios");
                 }
@@ -1701,7 +1700,7 @@ namespace Tulpep.Boardgent.Utils
                         {
                             case "DELL INC.":
                                 // There are many of them, get the right one
-                                if (!((ManagementObject)manObj).Path.Path.EndsWith(setting + "\""))
+                                if (!manObj.Path.Path.EndsWith(setting + "\""))
                                 {
                                     continue;
                                 }
@@ -1845,7 +1844,7 @@ namespace Tulpep.Boardgent.Utils
             var names = new List<string>();
 
             var managementScope = new ManagementScope(name);
-            var searcher = new ManagementObjectSearcher(managementScope, new SelectQuery($"SELECT * FROM meta_class"));
+            var searcher = new ManagementObjectSearcher(managementScope, new SelectQuery("SELECT * FROM meta_class"));
 
             foreach (var manObj in searcher.Get())
             {
@@ -2063,10 +2062,10 @@ namespace Tulpep.Boardgent.Utils
                 case "LENOVO":
                     bootOrder = (from x in bootItems
                                  where !x.Contains("Excluded-")
-                                 select x).Select(x => x).ToList();
+                                 select x).ToList();
                     bootOrderExcluded = (from x in bootItems
                                          where x.Contains("Excluded-")
-                                         select x).Select(x => x).ToList();
+                                         select x).ToList();
                     orderStr = string.Join(BiosBootSeparator.ToString(), bootOrder);
                     // Rebuilds the Lenovo exclusion form; the bracket part is added only when
                     // excluded items exist. Vendors not listed here give an empty string.

@@ -54,17 +54,14 @@ namespace Tulpep.Boardgent.Utils
             switch (Vendor.ToUpper())
             {
                 case "DELL INC.":
-                    var dellTmp = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSDell", @"\Bios");
-                    passwordValue = dellTmp?.ToString();
+                    passwordValue = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSDell", @"\Bios")?.ToString();
                     break;
                 case "LENOVO":
-                    var lenovoTmp = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSLenovo", @"\Bios");
-                    passwordValue = lenovoTmp?.ToString();
+                    passwordValue = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSLenovo", @"\Bios")?.ToString();
                     break;
                 case "HP":
                 case "HEWLETT-PACKARD":
-                    var hpTmp = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSHp", @"\Bios");
-                    passwordValue = hpTmp?.ToString();
+                    passwordValue = RegKeys.GetBoardgentRegistrySetting("PasswordComputerBIOSHp", @"\Bios")?.ToString();
                     break;
                 default:
                     throw new Exception("Invalid vendor");
@@ -72,8 +69,7 @@ namespace Tulpep.Boardgent.Utils
 
             if (String.IsNullOrWhiteSpace(passwordValue))
             {
-                var genericPassword = RegKeys.GetBoardgentRegistrySetting("PasswordByDefault", @"\Bios");
-                passwordValue = genericPassword?.ToString();
+                passwordValue = RegKeys.GetBoardgentRegistrySetting("PasswordByDefault", @"\Bios")?.ToString();
             }
 
             return passwordValue;

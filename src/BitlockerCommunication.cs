@@ -171,40 +171,38 @@ namespace Tulpep.Boardgent.Utils
         {
             Dictionary<string, KeyProtectors> keyProtectors = new Dictionary<string, KeyProtectors>();
 
+            var mgmtScope = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
+            var mgmtQuery = new SelectQuery("SELECT * FROM Win32_EncryptableVolume");
+            using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope, mgmtQuery))
+            using (var mgmtObjectCollection = mgmtSearcher.Get())
             {
-                var mgmtScope = new ManagementScope(@"\\.\root\CIMV2\Security\MicrosoftVolumeEncryption");
-                var mgmtQuery = new SelectQuery("SELECT * FROM Win32_EncryptableVolume");
-                using (var mgmtSearcher = new ManagementObjectSearcher(mgmtScope, mgmtQuery))
-                using (var mgmtObjectCollection = mgmtSearcher.Get())
+                foreach (ManagementObject mgmtObject in mgmtObjectCollection)
                 {
-                    foreach (ManagementObject mgmtObject in mgmtObjectCollection)
+                    if (mgmtObject["DriveLetter"]?.ToString() == driveLetter)
                     {
-                        if (mgmtObject["DriveLetter"]?.ToString() == driveLetter)
+                        var inParam = mgmtObject.GetMethodParameters("GetKeyProtectors");
+                        var outParam = mgmtObject.InvokeMethod("GetKeyProtectors", inParam, null);
+
+                        var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                        var ids = (string[])outParam["VolumeKeyProtectorID"];
+
+                        if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                         {
-                            var inParam = mgmtObject.GetMethodParameters("GetKeyProtectors");
-                            var outParam = mgmtObject.InvokeMethod("GetKeyProtectors", inParam, null);
-
-                            var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                            var ids = ((string[])(outParam["VolumeKeyProtectorID"]));
-
-                            if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
+                            foreach (var id in ids)
                             {
-                                foreach (var id in ids)
-                                {
-                                    inParam = mgmtObject.GetMethodParameters("GetKeyProtectorType");
-                                    inParam["VolumeKeyProtectorID"] = id;
-                                    outParam = mgmtObject.InvokeMethod("GetKeyProtectorType", inParam, null);
-                                    outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                                inParam = mgmtObject.GetMethodParameters("GetKeyProtectorType");
+                                inParam["VolumeKeyProtectorID"] = id;
+                                outParam = mgmtObject.InvokeMethod("GetKeyProtectorType", inParam, null);
+                                outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
 
-                                    // The per-protector return code is read but not checked before
-                                    // the type is used.
-                                    keyProtectors.Add(id, (KeyProtectors)(int)UInt32.Parse(outParam["KeyProtectorType"].ToString()));
-                                }
+                                // The per-protector return code is read but not checked before
+                                // the type is used.
+                                keyProtectors.Add(id, (KeyProtectors)(int)UInt32.Parse(outParam["KeyProtectorType"].ToString()));
                             }
                         }
-
-                        mgmtObject.Dispose();
                     }
+
+                    mgmtObject.Dispose();
                 }
             }
 
@@ -457,33 +455,31 @@ namespace Tulpep.Boardgent.Utils
                 {
                     if (mgmtObject["DriveLetter"]?.ToString() == driveLetter)
                     {
-                        {
-                            var inParam = mgmtObject.GetMethodParameters("IsAutoUnlockEnabled");
-                            var outParam = mgmtObject.InvokeMethod("IsAutoUnlockEnabled", inParam, null);
+                        var inParam = mgmtObject.GetMethodParameters("IsAutoUnlockEnabled");
+                        var outParam = mgmtObject.InvokeMethod("IsAutoUnlockEnabled", inParam, null);
 
-                            var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
-                            var enabled = Boolean.Parse(outParam["IsAutoUnlockEnabled"].ToString());
+                        var outRes = UInt32.Parse(outParam["ReturnValue"].ToString());
+                        var enabled = Boolean.Parse(outParam["IsAutoUnlockEnabled"].ToString());
+
+                        if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
+                        {
+                            if (enabled)
+                            {
+                                inParam = mgmtObject.GetMethodParameters("DisableAutoUnlock");
+                                outRes = UInt32.Parse(mgmtObject.InvokeMethod("DisableAutoUnlock", inParam, null)["ReturnValue"].ToString());
+                            }
 
                             if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                             {
-                                if (enabled)
-                                {
-                                    inParam = mgmtObject.GetMethodParameters("DisableAutoUnlock");
-                                    outRes = UInt32.Parse(mgmtObject.InvokeMethod("DisableAutoUnlock", inParam, null)["ReturnValue"].ToString());
-                                }
+                                inParam = mgmtObject.GetMethodParameters("Lock");
+                                outRes = UInt32.Parse(mgmtObject.InvokeMethod("Lock", inParam, null)["ReturnValue"].ToString());
 
                                 if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
                                 {
-                                    inParam = mgmtObject.GetMethodParameters("Lock");
-                                    outRes = UInt32.Parse(mgmtObject.InvokeMethod("Lock", inParam, null)["ReturnValue"].ToString());
-
-                                    if (outRes == (int)BitlockerErrorCode.TPM_E_SUCCESS)
-                                    {
-                                        ret = true;
-                                    }
+                                    ret = true;
                                 }
-                            } 
-                        }
+                            }
+                        } 
                     }
 
                     mgmtObject.Dispose();

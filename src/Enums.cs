@@ -1,14 +1,3 @@
-using System;
-using System.DirectoryServices;
-using System.DirectoryServices.Protocols;
-using System.Text.RegularExpressions;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.IO.Compression;
-using System.Management;
-using System.Security.Principal;
-
-
 namespace Tulpep.Boardgent.Utils
 {
     public static class Enums

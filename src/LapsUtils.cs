@@ -251,7 +251,7 @@ namespace Tulpep.Boardgent.Utils
                         messages += e.Message + Environment.NewLine;
                         messages += "-------------" + Environment.NewLine;
                         stackTrace += e.StackTrace + Environment.NewLine;
-                        stackTrace += "-------------" + Environment.NewLine; ;
+                        stackTrace += "-------------" + Environment.NewLine;
                         e = e.InnerException;
                     }
                     _logging.Error("Error: " + messages + "\nStack trace: " + stackTrace);
@@ -317,7 +317,7 @@ namespace Tulpep.Boardgent.Utils
             var useLocalAccountPasswordAdministrationB = Convert.ToBoolean(useLocalAccountPasswordAdministration ?? Constants.EnableLocalAdminDefaultValue);
             var adminAccountName = (string)RegKeys.GetBoardgentRegistrySetting("AdminAccountName", "\\LocalAdmin");
             results += "Windows UserName Regkey : " + adminAccountName + " " + Environment.NewLine;
-            var userName = adminAccountName ?? null;
+            var userName = adminAccountName;
             if (string.IsNullOrWhiteSpace(userName))
             {
                 userName = GetUserNameSid();

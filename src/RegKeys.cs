@@ -10,19 +10,12 @@ namespace Tulpep.Boardgent.Utils
         /// </summary>
         public static void SetRegistrySettingCU(string registryValueName, string registriKeyCompl, string value)
         {
-            try
+            using (RegistryKey oReg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
             {
-                using (RegistryKey oReg = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+                using (RegistryKey oKey = oReg.CreateSubKey(registriKeyCompl, RegistryKeyPermissionCheck.Default))
                 {
-                    using (RegistryKey oKey = oReg.CreateSubKey(registriKeyCompl, RegistryKeyPermissionCheck.Default))
-                    {
-                        oKey.SetValue(registryValueName, value, RegistryValueKind.String);
-                    }
+                    oKey.SetValue(registryValueName, value, RegistryValueKind.String);
                 }
-            }
-            catch
-            {
-                throw;
             }
         }
 
@@ -152,29 +145,27 @@ namespace Tulpep.Boardgent.Utils
                 {
                     using (RegistryKey oKey = oReg.OpenSubKey("SOFTWARE\\Policies\\Microsoft Services\\AdmPwd", false))
                     {
+                        var t = oKey.GetValueKind(registryValueName);
+                        if (t == RegistryValueKind.MultiString)
                         {
-                            var t = oKey.GetValueKind(registryValueName);
-                            if (t == RegistryValueKind.MultiString)
-                            {
-                                return oKey.GetValue(registryValueName);
-                            }
-                            else if (t == RegistryValueKind.String)
-                            {
-                                var value = oKey.GetValue(registryValueName).ToString();
-                                if (string.IsNullOrWhiteSpace(value))
-                                {
-                                    return null;
-                                }
-                                return value.Trim();
-                            }
-                            else if (t == RegistryValueKind.DWord)
-                            {
-                                return (int?)oKey.GetValue(registryValueName);
-                            }
-                            else
+                            return oKey.GetValue(registryValueName);
+                        }
+                        else if (t == RegistryValueKind.String)
+                        {
+                            var value = oKey.GetValue(registryValueName).ToString();
+                            if (string.IsNullOrWhiteSpace(value))
                             {
                                 return null;
                             }
+                            return value.Trim();
+                        }
+                        else if (t == RegistryValueKind.DWord)
+                        {
+                            return (int?)oKey.GetValue(registryValueName);
+                        }
+                        else
+                        {
+                            return null;
                         }
                     }
                 }

@@ -47,7 +47,7 @@ namespace Tulpep.Boardgent.Utils.Helpers
                     messages += e.Message + Environment.NewLine;
                     messages += "-------------" + Environment.NewLine;
                     stackTrace += e.StackTrace + Environment.NewLine;
-                    stackTrace += "-------------" + Environment.NewLine; ;
+                    stackTrace += "-------------" + Environment.NewLine;
                     e = e.InnerException;
                 }
                 _logging.Error("\tError opening file: " + messages + "\n\n\tStack trace: " + stackTrace);
@@ -75,7 +75,7 @@ namespace Tulpep.Boardgent.Utils.Helpers
                     messages += e.Message + Environment.NewLine;
                     messages += "-------------" + Environment.NewLine;
                     stackTrace += e.StackTrace + Environment.NewLine;
-                    stackTrace += "-------------" + Environment.NewLine; ;
+                    stackTrace += "-------------" + Environment.NewLine;
                     e = e.InnerException;
                 }
                 _logging.Error("\tError writing file: " + messages + "\n\n\tStack trace: " + stackTrace);
