@@ -28,14 +28,14 @@ namespace Tulpep.Boardgent.Utils
 
         private static string BiosPasswordMethod = string.Empty;
         private static string BiosPasswordAction = string.Empty;
-        private static string BiosPasswordExcecute = string.Empty;
+        private static string BiosPasswordExecute = string.Empty;
         private static string[] BiosSuccessStatus = new string[] { };
         private static string[] BiosNotValidStatus = new string[] { };
 
         private static string BiosSetSettingsMethod = string.Empty;
         private static string BiosSetSettingsAction = string.Empty;
 
-        private static string BiosGetSettingsMethod = string.Empty;
+        private static string GetEnumerationQueryTable = string.Empty;
         private static string BiosGetSettingsAction = string.Empty;
 
         private static string BiosSaveSettingsMethod = string.Empty;
@@ -162,7 +162,7 @@ namespace Tulpep.Boardgent.Utils
                     // Bios General Stuff
                     SetSettingsQueryTable = "HP_BIOSSettingInterface";
                     GetSettingsQueryTable = "hp_biosSetting";
-                    BiosGetSettingsMethod = "HP_BIOSEnumeration";
+                    GetEnumerationQueryTable = "HP_BIOSEnumeration";
                     SaveQueryTable = "HP_SaveBiosSettings";
                     PasswordQueryTable = "HP_BIOSSettingInterface";
 
@@ -402,7 +402,7 @@ namespace Tulpep.Boardgent.Utils
 
                         var currSettings = new List<Tuple<string, string>>();
 
-                        using (var searcher = new ManagementObjectSearcher(managementScope, new SelectQuery($"SELECT * FROM {BiosGetSettingsMethod}")))
+                        using (var searcher = new ManagementObjectSearcher(managementScope, new SelectQuery($"SELECT * FROM {GetEnumerationQueryTable}")))
                         {
                             using (var collection = searcher.Get())
                             {
