@@ -286,8 +286,8 @@ namespace Tulpep.Boardgent.Utils
             if (!LookupAccountSid(null, baSid, sb, ref length, domainSb, ref domainLength, out sidUse))
             {
                 error = Marshal.GetLastWin32Error();
-                // 122 is ERROR_INSUFFICIENT_BUFFER. The failed call set length and domainLength to the
-                // sizes needed, so grow the buffers and retry once.
+                // 122 is ERROR_INSUFFICIENT_BUFFER. The failed call set length and domainLength to
+                // the sizes needed, so grow the buffers and retry once.
                 if (error == 122)
                 {
                     sb.EnsureCapacity((int)length);
