@@ -284,8 +284,8 @@ namespace Tulpep.Boardgent.Utils
 
 
                     BiosBootOrderRegname1 = "BootOrderDell1";
-                    BiosBootOrderRegname2 = "BootOrderDell2";
-                    BiosBootOrderRegname3 = "BootOrderDell3";
+                    BiosBootOrderRegname2 = "BootOrderDell1";
+                    BiosBootOrderRegname3 = "BootOrderDell1";
 
 
                     break;

@@ -322,11 +322,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         [Fact]
         public void DellSendsOnlyThePolicyDevicesOfEachList()
         {
-            using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\Tulpep\Boardgent\Bios"))
-            {
-                key.SetValue("BootOrderDell3", new[] { "Windows Boot Manager" }, RegistryValueKind.MultiString);
-            }
-            EnforcesTheBootOrder("Dell Inc.", Dell, "BootOrderDell1", new[] { "USB Storage", "Internal HDD" }, DellBoot);
+            EnforcesTheBootOrder("Dell Inc.", Dell, "BootOrderDell1", new[] { "USB Storage", "Internal HDD", "Windows Boot Manager" }, DellBoot);
 
             Assert.Equal(new[] { 2, 1, 0, 1, 0 }, ReadHost()["wmi"][@"root\DCIM\SYSMAN"]["DCIM_OrderedComponent"].Select(c => (int)c["AssignedSequence"]));
             Assert.Equal("USB Storage-2-2:Internal HDD-1-1", Settings.FirstBootOrderSetting);
