@@ -66,28 +66,7 @@ namespace Tulpep.Boardgent.Utils
                 {
                     using (RegistryKey oKey = oReg.OpenSubKey($"SOFTWARE\\Policies\\Tulpep\\Boardgent{registriKeyCompl}", false))
                     {
-                        var t = oKey.GetValueKind(registryValueName);
-                        if (t == RegistryValueKind.MultiString)
-                        {
-                            return oKey.GetValue(registryValueName);
-                        }
-                        else if (t == RegistryValueKind.String)
-                        {
-                            var value = oKey.GetValue(registryValueName).ToString();
-                            if (string.IsNullOrWhiteSpace(value))
-                            {
-                                return null;
-                            }
-                            return value.Trim();
-                        }
-                        else if (t == RegistryValueKind.DWord)
-                        {
-                            return (int?)oKey.GetValue(registryValueName);
-                        }
-                        else
-                        {
-                            return null;
-                        }
+                        return GetPolicyValue(oKey, registryValueName);
                     }
                 }
             }
@@ -145,32 +124,41 @@ namespace Tulpep.Boardgent.Utils
                 {
                     using (RegistryKey oKey = oReg.OpenSubKey("SOFTWARE\\Policies\\Microsoft Services\\AdmPwd", false))
                     {
-                        var t = oKey.GetValueKind(registryValueName);
-                        if (t == RegistryValueKind.MultiString)
-                        {
-                            return oKey.GetValue(registryValueName);
-                        }
-                        else if (t == RegistryValueKind.String)
-                        {
-                            var value = oKey.GetValue(registryValueName).ToString();
-                            if (string.IsNullOrWhiteSpace(value))
-                            {
-                                return null;
-                            }
-                            return value.Trim();
-                        }
-                        else if (t == RegistryValueKind.DWord)
-                        {
-                            return (int?)oKey.GetValue(registryValueName);
-                        }
-                        else
-                        {
-                            return null;
-                        }
+                        return GetPolicyValue(oKey, registryValueName);
                     }
                 }
             }
             catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The value as the policy readers return it: string[] for MultiString, trimmed string or
+        /// null for String, int for DWord, null for other kinds.
+        /// </summary>
+        private static object GetPolicyValue(RegistryKey oKey, string registryValueName)
+        {
+            var t = oKey.GetValueKind(registryValueName);
+            if (t == RegistryValueKind.MultiString)
+            {
+                return oKey.GetValue(registryValueName);
+            }
+            else if (t == RegistryValueKind.String)
+            {
+                var value = oKey.GetValue(registryValueName).ToString();
+                if (string.IsNullOrWhiteSpace(value))
+                {
+                    return null;
+                }
+                return value.Trim();
+            }
+            else if (t == RegistryValueKind.DWord)
+            {
+                return (int?)oKey.GetValue(registryValueName);
+            }
+            else
             {
                 return null;
             }
