@@ -13,7 +13,6 @@ namespace Tulpep.Boardgent.Utils.Tests
     /// </summary>
     public class BitlockerTests : TestHost
     {
-        private const string Pc1 = "CN=PC1,OU=Workstations,DC=corp,DC=local";
         private readonly ActiveDirectoryUtils _ad;
         private readonly BitlockerCommunication _bitlocker;
 

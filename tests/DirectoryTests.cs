@@ -52,7 +52,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             Assert.Equal("deleted-bios", _ad.GetComputerInfo("PC3", true).Password);
             Assert.Null(_ad.GetComputerInfo("PC9"));
             Assert.Null(_ad.GetUserAndComputerInfo("PC*"));
-            Assert.Equal("LDAP://CN=PC1,OU=Workstations,DC=corp,DC=local", _ad.GetRootLdapConnection(Enums.SearchType.Computer, "pc1").Path);
+            Assert.Equal("LDAP://" + Pc1, _ad.GetRootLdapConnection(Enums.SearchType.Computer, "pc1").Path);
         }
 
         [Fact]
@@ -60,7 +60,7 @@ namespace Tulpep.Boardgent.Utils.Tests
         {
             EditHost(host =>
             {
-                host["directory"]["entries"]["CN=PC1,OU=Workstations,DC=corp,DC=local"]["cn"] = new JArray("PC1", "PC1-old");
+                host["directory"]["entries"][Pc1]["cn"] = new JArray("PC1", "PC1-old");
             });
 
             var computer = _ad.GetComputerInfo("PC1");
@@ -89,7 +89,7 @@ namespace Tulpep.Boardgent.Utils.Tests
             _ad.SetBiclockerPassword(new Computer { ComputerName = "PC1", BitlockerGuid = "{guid}", BitlockerPassword = "111111-222222" });
             _ad.SetBiosPasswordHistory("PC1", "boardgentBiosPwdHistory", new List<string> { "a", "b" });
 
-            var entry = Entry("CN=PC1,OU=Workstations,DC=corp,DC=local");
+            var entry = Entry(Pc1);
             Assert.Equal("{guid}", (string)entry["msFVE-RecoveryGuid"][0]);
             Assert.Equal("111111-222222", (string)entry["msFVE-RecoveryPassword"][0]);
             Assert.Equal("[\"a\",\"b\"]", (string)entry["boardgentBiosPwdHistory"][0]);
@@ -107,9 +107,9 @@ namespace Tulpep.Boardgent.Utils.Tests
             Policy(Constants.AttributeBiosPasswordHistoryRegname, "boardgentBiosPwdHistory");
 
             Assert.NotNull(_ad.SetBiosPasswordHistory("PC1", null, new List<string> { "a" }));
-            Assert.Equal("[\"a\"]", (string)Entry("CN=PC1,OU=Workstations,DC=corp,DC=local")["boardgentBiosPwdHistory"][0]);
+            Assert.Equal("[\"a\"]", (string)Entry(Pc1)["boardgentBiosPwdHistory"][0]);
             Assert.NotNull(_ad.SetBiosPasswordHistory("PC1", "", new List<string> { "b" }));
-            Assert.Equal("[\"b\"]", (string)Entry("CN=PC1,OU=Workstations,DC=corp,DC=local")["boardgentBiosPwdHistory"][0]);
+            Assert.Equal("[\"b\"]", (string)Entry(Pc1)["boardgentBiosPwdHistory"][0]);
         }
 
         [Fact]

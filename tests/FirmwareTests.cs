@@ -16,7 +16,6 @@ namespace Tulpep.Boardgent.Utils.Tests
     /// </summary>
     public class FirmwareTests : TestHost
     {
-        private const string Pc1 = "CN=PC1,OU=Workstations,DC=corp,DC=local";
         private const string Lenovo = @"{ 'password': 'Pw0k12', 'settings': { 'Primary Boot Sequence': 'USB HDD:NVMe0:PXE BOOT',
             'Automatic Boot Sequence': 'NVMe0:USB HDD', 'Password Count Exceeded Error': 'Enabled' } }";
         private const string Hp = @"{ 'password': '99110B250203', 'encoding': 'kbd', 'settings': { 'EFI Boot Order': 'Hard Drive,USB,Network',

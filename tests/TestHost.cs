@@ -18,6 +18,7 @@ namespace Tulpep.Boardgent.Utils.Tests
     /// </summary>
     public abstract class TestHost : IDisposable
     {
+        protected const string Pc1 = "CN=PC1,OU=Workstations,DC=corp,DC=local";
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "boardgent-test-" + Guid.NewGuid().ToString("N"));
         protected readonly Logging Logging = new Logging(true);
 
